@@ -1,0 +1,208 @@
+using System;
+using System.Threading.Tasks;
+using System.Windows.Forms;
+using TelegramClient.Telegram;
+
+namespace TelegramClient.Controls
+{
+    /// <summary>
+    /// 当前聊天消息加载器
+    /// </summary>
+    public sealed class ChatMessageLoader
+    {
+        private readonly Form _owner;
+        private readonly Control _messageListControl;
+        private readonly MessageListController _messageListController;
+        private readonly CurrentChatMessageHandler _currentChatMessageHandler;
+        private readonly TelegramAccountManager _accountManager;
+        private readonly MessageTranslationHandler _messageTranslationHandler;
+        private readonly OutgoingMessageTranslationRestoreHandler _outgoingTranslationRestoreHandler;
+
+        private bool _loadingChatMessages;
+        private bool _loadingOlderMessages;
+
+        public bool IsLoadingChatMessages => _loadingChatMessages;
+        public bool IsLoadingOlderMessages => _loadingOlderMessages;
+
+        public ChatMessageLoader(
+            Form owner,
+            Control messageListControl,
+            MessageListController messageListController,
+            CurrentChatMessageHandler currentChatMessageHandler,
+            TelegramAccountManager accountManager,
+            MessageTranslationHandler messageTranslationHandler,
+            OutgoingMessageTranslationRestoreHandler outgoingTranslationRestoreHandler)
+        {
+            _owner = owner ?? throw new ArgumentNullException(nameof(owner));
+            _messageListControl = messageListControl ?? throw new ArgumentNullException(nameof(messageListControl));
+            _messageListController = messageListController ?? throw new ArgumentNullException(nameof(messageListController));
+            _currentChatMessageHandler = currentChatMessageHandler ?? throw new ArgumentNullException(nameof(currentChatMessageHandler));
+            _accountManager = accountManager ?? throw new ArgumentNullException(nameof(accountManager));
+            _messageTranslationHandler = messageTranslationHandler ?? throw new ArgumentNullException(nameof(messageTranslationHandler));
+            _outgoingTranslationRestoreHandler = outgoingTranslationRestoreHandler ?? throw new ArgumentNullException(nameof(outgoingTranslationRestoreHandler));
+        }
+
+        public async Task LoadChatMessagesAsync(
+            TelegramChatService chatService,
+            long chatId,
+            Func<long> getCurrentChatId)
+        {
+            if (chatService == null)
+                throw new ArgumentNullException(nameof(chatService));
+
+            if (getCurrentChatId == null)
+                throw new ArgumentNullException(nameof(getCurrentChatId));
+
+            if (_loadingChatMessages)
+                return;
+
+            _loadingChatMessages = true;
+
+            try
+            {
+                var session = _accountManager.CurrentSession;
+                if (session == null)
+                    return;
+
+                var messages = await chatService.LoadChatAsync(chatId, limit: 50);
+
+                if (!ReferenceEquals(session, _accountManager.CurrentSession))
+                    return;
+
+                if (getCurrentChatId() != chatId)
+                    return;
+
+                _messageListController.SuspendLayout();
+                try
+                {
+                    _messageListController.Clear();
+                    foreach (var message in messages)
+                    {
+                        _messageListController.AddMessageControl(message);
+                    }
+
+                    _currentChatMessageHandler.Reset();
+                    _currentChatMessageHandler.RegisterExistingMessages(messages);
+                }
+                finally
+                {
+                    _messageListController.ResumeLayout(true);
+                }
+
+                foreach (var message in messages)
+                {
+                    if (message.IsOutgoing)
+                    {
+                        await _outgoingTranslationRestoreHandler.RestoreAsync(session, message);
+                    }
+                    else
+                    {
+                        _messageTranslationHandler.TranslateReceivedMessage(
+                            session,
+                            message,
+                            isHistoryMessage: true,
+                            isVisible: false);
+                    }
+                }
+
+                if (!_owner.IsDisposed && !_messageListControl.IsDisposed)
+                {
+                    try
+                    {
+                        _owner.BeginInvoke(new Action(() =>
+                        {
+                            if (_owner.IsDisposed || _messageListControl.IsDisposed)
+                                return;
+
+                            if (getCurrentChatId() != chatId)
+                                return;
+
+                            if (!ReferenceEquals(session, _accountManager.CurrentSession))
+                                return;
+
+                            _messageListController.ScrollToBottom();
+                        }));
+                    }
+                    catch (InvalidOperationException)
+                    {
+                    }
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                _loadingChatMessages = false;
+            }
+        }
+
+        public async Task LoadOlderMessagesAsync(TelegramChatService chatService)
+        {
+            if (chatService == null)
+                throw new ArgumentNullException(nameof(chatService));
+
+            if (_loadingOlderMessages)
+                return;
+
+            if (!chatService.HasMoreHistory)
+                return;
+
+            var session = _accountManager.CurrentSession;
+            if (session == null)
+                return;
+
+            _loadingOlderMessages = true;
+
+            try
+            {
+                var scrollState = _messageListController.CaptureScrollState();
+
+                var olderMessages = await chatService.LoadMoreHistoryAsync(50);
+                if (olderMessages.Count == 0)
+                    return;
+
+                if (!ReferenceEquals(session, _accountManager.CurrentSession))
+                    return;
+
+                _messageListController.SuspendLayout();
+                try
+                {
+                    _messageListController.InsertOlderMessages(olderMessages);
+                    _currentChatMessageHandler.RegisterExistingMessages(olderMessages);
+                }
+                finally
+                {
+                    _messageListController.ResumeLayout(true);
+                }
+
+                await Task.Yield();
+
+                _messageListController.RestoreScrollAfterPrepend(scrollState);
+
+                foreach (var message in olderMessages)
+                {
+                    if (message.IsOutgoing)
+                    {
+                        await _outgoingTranslationRestoreHandler.RestoreAsync(session, message);
+                    }
+                    else
+                    {
+                        _messageTranslationHandler.TranslateReceivedMessage(
+                            session,
+                            message,
+                            isHistoryMessage: true,
+                            isVisible: false);
+                    }
+                }
+            }
+            catch
+            {
+            }
+            finally
+            {
+                _loadingOlderMessages = false;
+            }
+        }
+    }
+}
