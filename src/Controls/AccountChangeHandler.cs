@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using TdLib.TdApi;
+using static TdLib.TdApi;
 using TelegramClient.Models;
 using TelegramClient.Telegram;
 

@@ -4,7 +4,8 @@ using System.Drawing;
 using System.IO;
 using System.Threading.Tasks;
 using System.Windows.Forms;
-using TdLib.TdApi;
+using static TdLib.TdApi;
+using File = System.IO.File;
 using TelegramClient.Telegram;
 
 namespace TelegramClient.Controls

@@ -64,7 +64,7 @@ namespace TelegramClient.Controls
                 if (session == null)
                     return;
 
-                var messages = await chatService.LoadChatAsync(chatId, limit: 50);
+                var messages = await chatService.LoadChatAsync(chatId, messageLimit: 50);
 
                 if (!ReferenceEquals(session, _accountManager.CurrentSession))
                     return;

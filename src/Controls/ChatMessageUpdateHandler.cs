@@ -2,13 +2,13 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using MessageContent = TdLib.TdApi.MessageContent;
-using Update = TdLib.TdApi.Update;
 using Message = TdLib.TdApi.Message;
 using TelegramClient.Models;
 using TelegramClient.Telegram;
 
 namespace TelegramClient.Controls
 {
+    using Update = TdLib.TdApi.Update;
     /// <summary>
     /// 聊天列表相关消息更新处理器
     /// </summary>

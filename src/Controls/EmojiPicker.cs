@@ -350,7 +350,7 @@ namespace TelegramClient.Controls
             {
                 var codes = new List<string>();
 
-                foreach (var rune in emoji.EnumerateRunes())
+                foreach (var rune in Enumerable.Range(0, emoji.Length).Where(i => !char.IsLowSurrogate(emoji[i])).Select(i => new { Value = char.ConvertToUtf32(emoji, i) }))
                 {
                     if (rune.Value == 0xFE0F)
                     {

@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using static TdLib.TdApi;
+using Message = TdLib.TdApi.Message;
 using TelegramClient.Telegram;
 
 namespace TelegramClient.Controls;

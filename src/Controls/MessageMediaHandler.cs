@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using System.Threading.Tasks;
 using static TdLib.TdApi;
+using File = TdLib.TdApi.File;
 using TelegramClient.Forms;
 using TelegramClient.Models;
 using TelegramClient.Telegram;

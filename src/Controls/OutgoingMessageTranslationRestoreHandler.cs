@@ -96,7 +96,7 @@ namespace TelegramClient.Controls
                 _messageListController.UpdateOutgoingTranslatedMessage(
                     chatId: message.ChatId,
                     messageId: message.MessageId,
-                    sourceText: record.SourceText,
+                    originalText: record.SourceText,
                     translatedText: record.TranslatedText);
             }
             catch (Exception)

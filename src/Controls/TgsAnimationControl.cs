@@ -8,6 +8,7 @@ using System.Text;
 using System.Windows.Forms;
 using SkiaSharp;
 using SkiaSharp.Skottie;
+using Timer = System.Windows.Forms.Timer;
 
 namespace TelegramClient.Controls
 {

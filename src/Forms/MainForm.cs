@@ -129,9 +129,9 @@ public partial class MainForm : Form
         _chatMessageUpdateHandler = new ChatMessageUpdateHandler(
             getChats: () => _chatInfos,
             isCurrentChat: IsCurrentChat,
-            getCurrentAccountSession: () => _accountManager.CurrentSession,
+            getCurrentSession: () => _accountManager.CurrentSession,
             accountUnreadManager: _accountUnreadManager,
-            refreshChatList: RefreshChatListFromMessage);
+            invalidateChatList: RefreshChatListFromMessage);
 
         // Also reads the session and chat id lazily, so messages are matched against whichever
         // chat is open when they arrive.
@@ -778,17 +778,17 @@ public partial class MainForm : Form
     {
         await _accountChangeHandler.HandleAccountChangedAsync(
             session,
-            onNoAccount: () =>
+            resetCurrentChat: () =>
             {
                 _currentChatId = 0;
                 _chatService = null;
                 _currentChatMessageHandler.Reset();
             },
-            onClearChats: () =>
+            clearChats: () =>
             {
                 _chatInfos.Clear();
             },
-            onChatsLoaded: chats =>
+            setChats: chats =>
             {
                 // Replaces the list instead of appending, so switching accounts never mixes two
                 // accounts' chats.
@@ -830,7 +830,7 @@ public partial class MainForm : Form
             chat: chat,
             getCurrentChatId: () => _currentChatId,
             setCurrentChatId: chatId => _currentChatId = chatId,
-            clearChatService: () => _chatService = null);
+            resetChatService: () => _chatService = null);
 
         // The current chat info and translation settings follow the selection only when a chat
         // service was returned.

@@ -103,7 +103,7 @@ public sealed class StartupForm : Form
             // ConfigureAwait(true) keeps the continuation on the UI thread, since every later step
             // touches controls or shows message boxes.
             UpdateCheckResult result = await updateService
-                .CheckAsync(UpdateJsonUrl)
+                .CheckAsync(Environment.GetEnvironmentVariable("TELEGRAMCLIENT_UPDATE_URL") ?? UpdateJsonUrl)
                 .ConfigureAwait(true);
 
             // A failed check is not an error for the user: startup just continues to the main
@@ -376,7 +376,7 @@ public sealed class StartupForm : Form
             // Only the file name is passed to the updater; it is combined with --app on the other
             // side, so both must point to the same folder.
             string currentExePath =
-                Environment.ProcessPath
+                System.Reflection.Assembly.GetEntryAssembly()?.Location
                 ?? Process.GetCurrentProcess().MainModule?.FileName
                 ?? string.Empty;
 

@@ -4,6 +4,7 @@ using System.IO;
 using System.Windows.Forms;
 using LibVLCSharp.Shared;
 using LibVLCSharp.WinForms;
+using Timer = System.Windows.Forms.Timer;
 using TelegramClient.Telegram;
 
 namespace TelegramClient.Forms

@@ -3,6 +3,7 @@ using TdLib.Bindings;
 using static TdLib.TdApi;
 
 namespace TelegramClient.Telegram;
+using Update = TdLib.TdApi.Update;
 
 /// <summary>
 /// Drives the TDLib sign-in state machine for one client: answers parameter requests, starts QR

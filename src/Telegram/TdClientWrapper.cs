@@ -2,6 +2,7 @@ using TdLib;
 using TdLib.Bindings;
 using static TdLib.TdApi;
 namespace TelegramClient.Telegram;
+using Update = TdLib.TdApi.Update;
 /// <summary>
 /// Owns one TDLib client and forwards its updates to a single async handler chain.
 /// </summary>

@@ -177,7 +177,7 @@ public class TelegramAccountManager : IDisposable
             finalAccountId,
             finalDatabaseDirectory,
             finalFilesDirectory,
-            isExistingSession: true
+            persistent: true
         );
 
         // Waits up to 30 s for the reopened database to reach Ready; null means the moved session
@@ -235,7 +235,7 @@ public class TelegramAccountManager : IDisposable
             accountId,
             databaseDirectory,
             filesDirectory,
-            isExistingSession: false
+            persistent: false
         );
     }
 
@@ -306,7 +306,7 @@ public class TelegramAccountManager : IDisposable
                     accountId,
                     databaseDirectory,
                     filesDirectory,
-                    isExistingSession: true
+                    persistent: true
                 );
 
                 var user = await session.WaitForAuthorizedUserAsync(30000);
@@ -432,14 +432,13 @@ public class TelegramAccountManager : IDisposable
 
         session.Dispose();
 
+        CurrentSession = wasCurrent ? _sessions.Values.FirstOrDefault() : CurrentSession;
         AccountRemoved?.Invoke(session);
 
         if (wasCurrent)
         {
             // The next current session is whichever the dictionary yields first; if none remain,
             // CurrentSession becomes null with no event.
-            CurrentSession = _sessions.Values.FirstOrDefault();
-
             if (CurrentSession != null)
             {
                 CurrentAccountChanged?.Invoke(CurrentSession);
@@ -492,12 +491,11 @@ public class TelegramAccountManager : IDisposable
             );
         }
 
+        CurrentSession = wasCurrent ? _sessions.Values.FirstOrDefault() : CurrentSession;
         AccountRemoved?.Invoke(session);
 
         if (wasCurrent)
         {
-            CurrentSession = _sessions.Values.FirstOrDefault();
-
             if (CurrentSession != null)
             {
                 CurrentAccountChanged?.Invoke(

@@ -1,8 +1,9 @@
-using TdLib.TdApi;
+using static TdLib.TdApi;
 using TelegramClient.Models;
 
 namespace TelegramClient.Telegram
 {
+    using Update = TdLib.TdApi.Update;
     public partial class TelegramAccountSession : IDisposable
     {
         /// <summary>

@@ -1,4 +1,5 @@
-using TdLib.TdApi;
+using static TdLib.TdApi;
+using Message = TdLib.TdApi.Message;
 using TelegramClient.Models;
 
 namespace TelegramClient.Telegram

@@ -3,6 +3,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;
 using static TdLib.TdApi;
+using Message = TdLib.TdApi.Message;
 
 namespace TelegramClient.Telegram;
 

@@ -1,0 +1,141 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.Json;
+using System.Threading.Tasks;
+using TelegramClient.Telegram;
+
+namespace TelegramClient.Translation
+{
+    /// <summary>
+    /// Stored message translations of one account, in translations.json in the account folder.
+    /// Callers create instances freely, so all instances for the same folder share one store.
+    /// </summary>
+    public sealed class TranslationDatabase
+    {
+        private const string FileName = "translations.json";
+
+        private static readonly ConcurrentDictionary<string, Store> Stores = new();
+
+        private readonly Store _store;
+
+        public TranslationDatabase(TelegramAccountSession session)
+        {
+            string path = Path.Combine(Path.GetDirectoryName(session.DatabaseDirectory)!, FileName);
+            _store = Stores.GetOrAdd(path, p => new Store(p));
+        }
+
+        public Task SaveTranslationAsync(TranslationRecord record)
+        {
+            lock (_store)
+            {
+                var records = _store.Load();
+                // The message may already have its final id if the send succeeded before this save.
+                if (_store.MovedIds.TryGetValue((record.ChatId, record.MessageId), out long newMessageId))
+                {
+                    record.MessageId = newMessageId;
+                }
+
+                records.Add(record);
+                _store.Save();
+            }
+
+            return Task.CompletedTask;
+        }
+
+        public Task<TranslationRecord?> GetLatestSelfTranslationAsync(long chatId, long messageId)
+        {
+            return Task.FromResult(GetLatest(chatId, messageId, isSelf: true));
+        }
+
+        public Task<TranslationRecord?> GetLatestReceivedTranslationAsync(long chatId, long messageId)
+        {
+            return Task.FromResult(GetLatest(chatId, messageId, isSelf: false));
+        }
+
+        /// <summary>
+        /// The first deletion seen is kept, so TDLib's later report does not overwrite "self".
+        /// </summary>
+        public Task MarkMessageDeletedAsync(long chatId, long messageId, string operatorUserId)
+        {
+            lock (_store)
+            {
+                bool changed = false;
+                foreach (var record in _store.Load().Where(r => r.ChatId == chatId && r.MessageId == messageId && !r.IsDeleted))
+                {
+                    record.IsDeleted = true;
+                    record.DeletedBy = operatorUserId;
+                    changed = true;
+                }
+
+                if (changed)
+                {
+                    _store.Save();
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+
+        /// <summary>
+        /// Moves the records of a sent message from its temporary id to the id the server gave it.
+        /// </summary>
+        public Task UpdateMessageIdAsync(long chatId, long oldMessageId, long newMessageId)
+        {
+            lock (_store)
+            {
+                _store.MovedIds[(chatId, oldMessageId)] = newMessageId;
+                bool changed = false;
+                foreach (var record in _store.Load().Where(r => r.ChatId == chatId && r.MessageId == oldMessageId))
+                {
+                    record.MessageId = newMessageId;
+                    changed = true;
+                }
+
+                if (changed)
+                {
+                    _store.Save();
+                }
+            }
+
+            return Task.CompletedTask;
+        }
+
+        private TranslationRecord? GetLatest(long chatId, long messageId, bool isSelf)
+        {
+            lock (_store)
+            {
+                return _store.Load().LastOrDefault(r => r.ChatId == chatId && r.MessageId == messageId && r.IsSelf == isSelf);
+            }
+        }
+
+        private sealed class Store
+        {
+            private readonly string _path;
+            private List<TranslationRecord>? _records;
+
+            public Store(string path)
+            {
+                _path = path;
+            }
+
+            /// <summary>Temporary id → final id of sent messages, for a save that comes after the id changed.</summary>
+            public Dictionary<(long ChatId, long MessageId), long> MovedIds { get; } = new();
+
+            public List<TranslationRecord> Load()
+            {
+                return _records ??= File.Exists(_path)
+                    ? JsonSerializer.Deserialize<List<TranslationRecord>>(File.ReadAllText(_path)) ?? new()
+                    : new();
+            }
+
+            public void Save()
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
+                File.WriteAllText(_path, JsonSerializer.Serialize(_records));
+            }
+        }
+    }
+}
