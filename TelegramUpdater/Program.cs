@@ -63,7 +63,12 @@ internal static class Program
         try
         {
             using Process process = Process.GetProcessById(pid);
-            process.WaitForExit();
+
+            // Polled: under Mono WaitForExit returns at once for a process that is not our child.
+            while (!process.HasExited)
+            {
+                Thread.Sleep(200);
+            }
         }
         catch (ArgumentException)
         {

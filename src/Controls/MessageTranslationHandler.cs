@@ -51,7 +51,8 @@ public sealed class MessageTranslationHandler
     /// <summary>
     /// History messages use the stored translation when it was made from the same text into the
     /// same language. updateOriginalMessageBinding false (edits) leaves the message's stored
-    /// translation as it was.
+    /// translation as it was. isVisible needs no handling: a translation is shown only where
+    /// UpdateTranslatedText finds the message's bubble.
     /// </summary>
     public void TranslateReceivedMessage(
         TelegramAccountSession session,
@@ -83,7 +84,6 @@ public sealed class MessageTranslationHandler
             message.MessageId,
             message.Text,
             isHistoryMessage,
-            isVisible,
             allowUi,
             updateOriginalMessageBinding);
     }
@@ -94,7 +94,6 @@ public sealed class MessageTranslationHandler
         long messageId,
         string text,
         bool isHistoryMessage,
-        bool isVisible,
         bool allowUi,
         bool updateOriginalMessageBinding)
     {
@@ -138,7 +137,7 @@ public sealed class MessageTranslationHandler
 
             if (allowUi)
             {
-                ShowTranslation(session, chatId, messageId, translated, isVisible);
+                ShowTranslation(session, chatId, messageId, translated);
             }
         }
         catch (Exception)
@@ -147,7 +146,7 @@ public sealed class MessageTranslationHandler
         }
     }
 
-    private void ShowTranslation(TelegramAccountSession session, long chatId, long messageId, string translated, bool isVisible)
+    private void ShowTranslation(TelegramAccountSession session, long chatId, long messageId, string translated)
     {
         if (_owner.IsDisposed || !_owner.IsHandleCreated)
         {
@@ -161,8 +160,9 @@ public sealed class MessageTranslationHandler
                 return;
             }
 
-            // The translation line makes the bubble taller; a list that was at the bottom stays there.
-            bool keepAtBottom = isVisible && _messageListController.IsNearBottom();
+            // The translation line makes the bubble taller; a list that was at the bottom stays
+            // there, also while a freshly opened chat's history is being translated.
+            bool keepAtBottom = _messageListController.IsNearBottom();
             if (_messageListController.UpdateTranslatedText(chatId, messageId, translated) && keepAtBottom)
             {
                 _messageListController.ScrollToBottom();

@@ -772,6 +772,7 @@ public partial class MainForm : Form
         lblChatName.Text = "";
         lblLanguageDirection.Text = "";
         txtMessage.Clear();
+        Text = "Telegram Client";
     }
 
     private async void AccountManager_CurrentAccountChanged(TelegramAccountSession? session)
@@ -783,6 +784,9 @@ public partial class MainForm : Form
                 _currentChatId = 0;
                 _chatService = null;
                 _currentChatMessageHandler.Reset();
+                _translationSettingsController.Clear();
+                _messageListController.Clear();
+                lblChatName.Text = "";
             },
             clearChats: () =>
             {
@@ -871,7 +875,7 @@ public partial class MainForm : Form
 
     private void TxtMessage_KeyDown(object? sender, KeyEventArgs e)
     {
-        if (e.KeyCode != Keys.Enter)
+        if (e.KeyCode != Keys.Enter || e.Handled)
         {
             return;
         }

@@ -529,6 +529,11 @@ namespace TelegramClient.Forms
                 }
                 else
                 {
+                    // libvlc ignores Play after the end until the player is stopped.
+                    if (_mediaPlayer.State == VLCState.Ended)
+                    {
+                        _mediaPlayer.Stop();
+                    }
                     _mediaPlayer.Play();
                     _playPauseButton.Text = "⏸";
                 }

@@ -82,10 +82,8 @@ namespace TdLib
                     FirstName = user.FirstName,
                     LastName = user.LastName,
                     Username = user.Username,
-                    PhoneNumber = user.PhoneNumber,
                     Avatar = user.Avatar == null ? 0 : AddFile(user.Avatar, "profile_photos").Id,
                     Password = user.Password,
-                    PasswordHint = user.PasswordHint,
                     CanSignIn = user.CanSignIn
                 });
             }
@@ -215,10 +213,8 @@ namespace TdLib
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public string Username { get; set; }
-        public string PhoneNumber { get; set; }
         public int Avatar { get; set; }
         public string Password { get; set; }
-        public string PasswordHint { get; set; }
         public bool CanSignIn { get; set; }
     }
 
@@ -287,10 +283,8 @@ namespace TdLib
         public string FirstName { get; set; }
         public string LastName { get; set; }
         public string Username { get; set; }
-        public string PhoneNumber { get; set; }
         public string Avatar { get; set; }
         public string Password { get; set; }
-        public string PasswordHint { get; set; }
         public bool CanSignIn { get; set; }
     }
 

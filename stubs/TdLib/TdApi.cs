@@ -72,10 +72,6 @@ namespace TdLib
         {
         }
 
-        public class Close : Function<Ok>
-        {
-        }
-
         public class GetChats : Function<Chats>
         {
             public int Limit { get; set; }
@@ -151,11 +147,6 @@ namespace TdLib
             public bool Revoke { get; set; }
         }
 
-        public class GetFile : Function<File>
-        {
-            public int FileId { get; set; }
-        }
-
         // Objects
 
         public class User : Object
@@ -163,7 +154,6 @@ namespace TdLib
             public long Id { get; set; }
             public string FirstName { get; set; }
             public string LastName { get; set; }
-            public string PhoneNumber { get; set; }
             public Usernames Usernames { get; set; }
             public ProfilePhoto ProfilePhoto { get; set; }
         }
@@ -175,14 +165,11 @@ namespace TdLib
 
         public class ProfilePhoto : Object
         {
-            public long Id { get; set; }
             public File Small { get; set; }
-            public File Big { get; set; }
         }
 
         public class Chats : Object
         {
-            public int TotalCount { get; set; }
             public long[] ChatIds { get; set; }
         }
 
@@ -199,31 +186,21 @@ namespace TdLib
         public class ChatPhotoInfo : Object
         {
             public File Small { get; set; }
-            public File Big { get; set; }
         }
 
         public abstract class ChatType : Object
         {
             public class ChatTypePrivate : ChatType
             {
-                public long UserId { get; set; }
             }
 
             public class ChatTypeBasicGroup : ChatType
             {
-                public long BasicGroupId { get; set; }
             }
 
             public class ChatTypeSupergroup : ChatType
             {
-                public long SupergroupId { get; set; }
                 public bool IsChannel { get; set; }
-            }
-
-            public class ChatTypeSecret : ChatType
-            {
-                public int SecretChatId { get; set; }
-                public long UserId { get; set; }
             }
         }
 
@@ -233,25 +210,14 @@ namespace TdLib
             public long Size { get; set; }
             public long ExpectedSize { get; set; }
             public LocalFile Local { get; set; }
-            public RemoteFile Remote { get; set; }
         }
 
         public class LocalFile : Object
         {
             public string Path { get; set; }
-            public bool CanBeDownloaded { get; set; }
-            public bool IsDownloadingActive { get; set; }
             public bool IsDownloadingCompleted { get; set; }
             public long DownloadOffset { get; set; }
             public long DownloadedPrefixSize { get; set; }
-            public long DownloadedSize { get; set; }
-        }
-
-        public class RemoteFile : Object
-        {
-            public string Id { get; set; }
-            public string UniqueId { get; set; }
-            public bool IsUploadingCompleted { get; set; }
         }
 
         public class Message : Object
@@ -298,7 +264,6 @@ namespace TdLib
 
         public class Messages : Object
         {
-            public int TotalCount { get; set; }
             public Message[] Messages_ { get; set; }
         }
 
@@ -333,9 +298,6 @@ namespace TdLib
             public class InputMessagePhoto : InputMessageContent
             {
                 public InputFile Photo { get; set; }
-                public FormattedText Caption { get; set; }
-                public int Width { get; set; }
-                public int Height { get; set; }
             }
         }
 
@@ -397,7 +359,6 @@ namespace TdLib
 
         public class PhotoSize : Object
         {
-            public string Type { get; set; }
             public File Photo { get; set; }
             public int Width { get; set; }
             public int Height { get; set; }
@@ -432,23 +393,7 @@ namespace TdLib
             public int Width { get; set; }
             public int Height { get; set; }
             public string Emoji { get; set; }
-            public StickerFormat Format { get; set; }
             public File Sticker_ { get; set; }
-        }
-
-        public abstract class StickerFormat : Object
-        {
-            public class StickerFormatWebp : StickerFormat
-            {
-            }
-
-            public class StickerFormatTgs : StickerFormat
-            {
-            }
-
-            public class StickerFormatWebm : StickerFormat
-            {
-            }
         }
 
         public class AnimatedEmoji : Object
@@ -460,7 +405,6 @@ namespace TdLib
 
         public class ChatMembers : Object
         {
-            public int TotalCount { get; set; }
             public ChatMember[] Members { get; set; }
         }
 
@@ -493,7 +437,6 @@ namespace TdLib
 
             public class AuthorizationStateWaitPassword : AuthorizationState
             {
-                public string PasswordHint { get; set; }
             }
 
             public class AuthorizationStateReady : AuthorizationState
@@ -567,7 +510,6 @@ namespace TdLib
                 public long ChatId { get; set; }
                 public long[] MessageIds { get; set; }
                 public bool IsPermanent { get; set; }
-                public bool FromCache { get; set; }
             }
 
             public class UpdateFile : Update

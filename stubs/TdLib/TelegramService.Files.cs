@@ -85,8 +85,6 @@ namespace TdLib
         private TdApi.File ComposeFile(Device device, StoredFile file)
         {
             var download = GetDownload(device, file);
-            var downloadedSize = Enumerable.Range(0, download.Chunks.Length).Where(c => download.Chunks[c]).Sum(c => ChunkLength(download, c));
-            var complete = download.Chunks.All(c => c);
             return new TdApi.File
             {
                 Id = file.Id,
@@ -95,14 +93,10 @@ namespace TdLib
                 Local = new LocalFile
                 {
                     Path = download.Active || download.Chunks.Any(c => c) ? download.Path : "",
-                    CanBeDownloaded = true,
-                    IsDownloadingActive = download.Active,
-                    IsDownloadingCompleted = complete,
+                    IsDownloadingCompleted = download.Chunks.All(c => c),
                     DownloadOffset = download.Offset,
-                    DownloadedPrefixSize = PrefixSize(download, download.Offset),
-                    DownloadedSize = downloadedSize
-                },
-                Remote = new RemoteFile { Id = "standin-file-" + file.Id, UniqueId = "standin-" + file.Id, IsUploadingCompleted = true }
+                    DownloadedPrefixSize = PrefixSize(download, download.Offset)
+                }
             };
         }
 
@@ -257,15 +251,10 @@ namespace TdLib
             System.IO.File.Copy(sourcePath, LocalPath(device, file), true);
             _state.Files.Add(file);
             message.FileId = file.Id;
-            message.Width = photo.Width;
-            message.Height = photo.Height;
-            if (message.Width <= 0 || message.Height <= 0)
+            using (var image = Image.FromFile(sourcePath))
             {
-                using (var image = Image.FromFile(sourcePath))
-                {
-                    message.Width = image.Width;
-                    message.Height = image.Height;
-                }
+                message.Width = image.Width;
+                message.Height = image.Height;
             }
         }
     }

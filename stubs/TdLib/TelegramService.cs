@@ -117,7 +117,7 @@ namespace TdLib
                 switch (function)
                 {
                     case GetMe _:
-                        return ComposeUser(device, _state.Users.First(u => u.Id == userId));
+                        return ComposeUser(device, FindUser(userId));
                     case LogOut _:
                         return LogOut(device);
                     case GetUser getUser:
@@ -142,8 +142,6 @@ namespace TdLib
                         return EditMessageText(device, editMessageText);
                     case DeleteMessages deleteMessages:
                         return DeleteMessages(device, deleteMessages);
-                    case GetFile getFile:
-                        return ComposeFile(device, FindFile(getFile.FileId));
                     default:
                         throw Error(400, "Method " + function.GetType().Name + " is not supported");
                 }
@@ -266,7 +264,7 @@ namespace TdLib
                 }
                 else
                 {
-                    SetState(device, new AuthorizationState.AuthorizationStateWaitPassword { PasswordHint = user.PasswordHint ?? "" });
+                    SetState(device, new AuthorizationState.AuthorizationStateWaitPassword());
                 }
             }
         }
@@ -315,9 +313,8 @@ namespace TdLib
                 Id = user.Id,
                 FirstName = user.FirstName ?? "",
                 LastName = user.LastName ?? "",
-                PhoneNumber = user.PhoneNumber ?? "",
                 Usernames = new Usernames { ActiveUsernames = string.IsNullOrEmpty(user.Username) ? new string[0] : new[] { user.Username } },
-                ProfilePhoto = avatar == null ? null : new ProfilePhoto { Id = user.Avatar, Small = avatar, Big = avatar }
+                ProfilePhoto = avatar == null ? null : new ProfilePhoto { Small = avatar }
             };
         }
 
@@ -355,7 +352,7 @@ namespace TdLib
                 .ThenByDescending(x => x.Last.Id)
                 .Select(x => ViewerChatId(x.Chat, userId))
                 .ToList();
-            return new Chats { TotalCount = chats.Count, ChatIds = chats.Take(limit).ToArray() };
+            return new Chats { ChatIds = chats.Take(limit).ToArray() };
         }
 
         private Chat ComposeChat(Device device, StoredChat chat)
@@ -366,25 +363,15 @@ namespace TdLib
             var photo = photoId == 0 ? null : ComposeFile(device, FindFile(photoId));
             var last = VisibleMessages(chat, userId).LastOrDefault();
             chat.ReadUpTo.TryGetValue(userId, out var readUpTo);
-            ChatType type;
-            switch (chat.Type)
-            {
-                case "private":
-                    type = new ChatType.ChatTypePrivate { UserId = other.Id };
-                    break;
-                case "basicGroup":
-                    type = new ChatType.ChatTypeBasicGroup { BasicGroupId = -chat.Id };
-                    break;
-                default:
-                    type = new ChatType.ChatTypeSupergroup { SupergroupId = -1000000000000 - chat.Id, IsChannel = chat.Type == "channel" };
-                    break;
-            }
+            var type = chat.Type == "private" ? new ChatType.ChatTypePrivate()
+                : chat.Type == "basicGroup" ? new ChatType.ChatTypeBasicGroup()
+                : (ChatType)new ChatType.ChatTypeSupergroup { IsChannel = chat.Type == "channel" };
             return new Chat
             {
                 Id = ViewerChatId(chat, userId),
                 Type = type,
                 Title = other != null ? (other.FirstName + " " + other.LastName).Trim() : chat.Title,
-                Photo = photo == null ? null : new ChatPhotoInfo { Small = photo, Big = photo },
+                Photo = photo == null ? null : new ChatPhotoInfo { Small = photo },
                 LastMessage = last == null ? null : ComposeMessage(device, last),
                 UnreadCount = VisibleMessages(chat, userId).Count(m => m.SenderId != userId && m.Id > readUpTo)
             };
@@ -393,14 +380,12 @@ namespace TdLib
         private ChatMembers SearchChatMembers(long userId, SearchChatMembers search)
         {
             var query = search.Query ?? "";
-            var members = ResolveChat(userId, search.ChatId).Members
-                .Select(FindUser)
-                .Where(u => (u.FirstName + " " + u.LastName + " " + u.Username).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
-                .ToList();
             return new ChatMembers
             {
-                TotalCount = members.Count,
-                Members = members.Take(search.Limit)
+                Members = ResolveChat(userId, search.ChatId).Members
+                    .Select(FindUser)
+                    .Where(u => (u.FirstName + " " + u.LastName + " " + u.Username).IndexOf(query, StringComparison.OrdinalIgnoreCase) >= 0)
+                    .Take(search.Limit)
                     .Select(u => new ChatMember { MemberId = new MessageSender.MessageSenderUser { UserId = u.Id } })
                     .ToArray()
             };
@@ -448,7 +433,7 @@ namespace TdLib
                 case "photo":
                     return new MessageContent.MessagePhoto
                     {
-                        Photo = new Photo { Sizes = new[] { new PhotoSize { Type = "x", Photo = file, Width = message.Width, Height = message.Height } } },
+                        Photo = new Photo { Sizes = new[] { new PhotoSize { Photo = file, Width = message.Width, Height = message.Height } } },
                         Caption = text
                     };
                 case "video":
@@ -475,9 +460,6 @@ namespace TdLib
                 Width = message.Width,
                 Height = message.Height,
                 Emoji = message.Emoji ?? "",
-                Format = stored.Name.EndsWith(".tgs", StringComparison.OrdinalIgnoreCase) ? new StickerFormat.StickerFormatTgs()
-                    : stored.Name.EndsWith(".webm", StringComparison.OrdinalIgnoreCase) ? (StickerFormat)new StickerFormat.StickerFormatWebm()
-                    : new StickerFormat.StickerFormatWebp(),
                 Sticker_ = file
             };
             if (message.Kind == "sticker")
@@ -497,10 +479,12 @@ namespace TdLib
         {
             var newestFirst = VisibleMessages(ResolveChat(device.UserId, request.ChatId), device.UserId).Reverse().ToList();
             var start = request.FromMessageId == 0 ? 0 : newestFirst.TakeWhile(m => m.Id >= request.FromMessageId).Count();
-            var page = newestFirst.Skip(Math.Max(0, start + request.Offset)).Take(request.Limit)
-                .Select(m => ComposeMessage(device, m))
-                .ToArray();
-            return new Messages { TotalCount = page.Length, Messages_ = page };
+            return new Messages
+            {
+                Messages_ = newestFirst.Skip(Math.Max(0, start + request.Offset)).Take(request.Limit)
+                    .Select(m => ComposeMessage(device, m))
+                    .ToArray()
+            };
         }
 
         private Ok ViewMessages(long userId, ViewMessages view)
@@ -539,7 +523,7 @@ namespace TdLib
                     break;
                 case InputMessageContent.InputMessagePhoto photo:
                     message.Kind = "photo";
-                    SetText(message, photo.Caption);
+                    message.Text = "";
                     UploadPhoto(device, message, photo);
                     break;
                 default:
@@ -636,8 +620,7 @@ namespace TdLib
                 {
                     ChatId = ViewerChatId(chat, member.UserId),
                     MessageIds = seenBy[member],
-                    IsPermanent = true,
-                    FromCache = false
+                    IsPermanent = true
                 });
             }
             return new Ok();
