@@ -167,12 +167,20 @@ namespace TelegramClient.Controls
                 return null;
             }
 
-            using (var stream = new MemoryStream(File.ReadAllBytes(chat.AvatarPath)))
-            using (Image image = Image.FromStream(stream))
+            try
             {
-                Image bitmap = new Bitmap(image);
-                _chatAvatarCache[chat.ChatId] = bitmap;
-                return bitmap;
+                using (var stream = new MemoryStream(File.ReadAllBytes(chat.AvatarPath)))
+                using (Image image = Image.FromStream(stream))
+                {
+                    Image bitmap = new Bitmap(image);
+                    _chatAvatarCache[chat.ChatId] = bitmap;
+                    return bitmap;
+                }
+            }
+            catch (Exception)
+            {
+                // An unreadable file gets the initial instead.
+                return null;
             }
         }
 

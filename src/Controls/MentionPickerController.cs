@@ -740,6 +740,8 @@ public sealed class MentionPickerController : IDisposable
     public void Hide()
     {
         _popup.Visible = false;
+        // A search still waiting for its answer must not show the popup again.
+        _searchCts?.Cancel();
         _mentionStart = -1;
     }
 

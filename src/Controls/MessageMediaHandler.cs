@@ -251,9 +251,12 @@ public sealed class MessageMediaHandler
         }
         try
         {
+            // explorer opens the file with its program; Mono's shell execute refuses a file that is
+            // not executable instead of handing it to the desktop's opener.
             System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
-                FileName = filePath,
+                FileName = "explorer.exe",
+                Arguments = $"\"{filePath}\"",
                 UseShellExecute = true
             });
         }

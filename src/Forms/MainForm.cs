@@ -441,6 +441,13 @@ public partial class MainForm : Form
             chatId,
             messageId,
             newText);
+
+        // An own message edited with send translation shows its typed text again; the store
+        // holds a sender's snapshot only for own messages.
+        if (_accountManager.CurrentSession is { } session)
+        {
+            _ = _outgoingTranslationRestoreHandler.RestoreAsync(session, new MessageInfo { ChatId = chatId, MessageId = messageId, IsOutgoing = true, IsText = true });
+        }
     }
     private void OnMessageTextEdited(MessageInfo? originalMessage, TdApi.Message? editedMessage)
     {

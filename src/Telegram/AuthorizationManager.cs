@@ -70,9 +70,9 @@ public class AuthorizationManager : IDisposable
             // State is stored before the event fires, so handlers that read CurrentState or
             // IsAuthorized see the new value.
             CurrentState = authorizationStateUpdate.AuthorizationState;
-            AuthorizationStateChanged?.Invoke(CurrentState);
+            AuthorizationStateChanged?.Invoke(authorizationStateUpdate.AuthorizationState);
 
-            switch (CurrentState)
+            switch (authorizationStateUpdate.AuthorizationState)
             {
                 case AuthorizationState.AuthorizationStateWaitTdlibParameters:
                     await SetTdlibParametersAsync();

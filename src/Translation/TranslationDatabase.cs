@@ -11,7 +11,7 @@ namespace TelegramClient.Translation
 {
     /// <summary>
     /// Stored message translations of one account, in translations.json in the account folder.
-    /// Callers create instances freely, so all instances for the same folder share one store.
+    /// Callers create instances freely, so all instances for the same file share one lock.
     /// </summary>
     public sealed class TranslationDatabase
     {
@@ -31,7 +31,7 @@ namespace TelegramClient.Translation
         {
             lock (_store)
             {
-                var records = _store.Load();
+                var records = _store.Read();
                 // The message may already have its final id if the send succeeded before this save.
                 if (_store.MovedIds.TryGetValue((record.ChatId, record.MessageId), out long newMessageId))
                 {
@@ -39,7 +39,7 @@ namespace TelegramClient.Translation
                 }
 
                 records.Add(record);
-                _store.Save();
+                _store.Write(records);
             }
 
             return Task.CompletedTask;
@@ -62,17 +62,17 @@ namespace TelegramClient.Translation
         {
             lock (_store)
             {
-                bool changed = false;
-                foreach (var record in _store.Load().Where(r => r.ChatId == chatId && r.MessageId == messageId && !r.IsDeleted))
+                var records = _store.Read();
+                var marked = records.Where(r => r.ChatId == chatId && r.MessageId == messageId && !r.IsDeleted).ToList();
+                foreach (var record in marked)
                 {
                     record.IsDeleted = true;
                     record.DeletedBy = operatorUserId;
-                    changed = true;
                 }
 
-                if (changed)
+                if (marked.Count > 0)
                 {
-                    _store.Save();
+                    _store.Write(records);
                 }
             }
 
@@ -87,16 +87,16 @@ namespace TelegramClient.Translation
             lock (_store)
             {
                 _store.MovedIds[(chatId, oldMessageId)] = newMessageId;
-                bool changed = false;
-                foreach (var record in _store.Load().Where(r => r.ChatId == chatId && r.MessageId == oldMessageId))
+                var records = _store.Read();
+                var moved = records.Where(r => r.ChatId == chatId && r.MessageId == oldMessageId).ToList();
+                foreach (var record in moved)
                 {
                     record.MessageId = newMessageId;
-                    changed = true;
                 }
 
-                if (changed)
+                if (moved.Count > 0)
                 {
-                    _store.Save();
+                    _store.Write(records);
                 }
             }
 
@@ -107,14 +107,13 @@ namespace TelegramClient.Translation
         {
             lock (_store)
             {
-                return _store.Load().LastOrDefault(r => r.ChatId == chatId && r.MessageId == messageId && r.IsSelf == isSelf);
+                return _store.Read().LastOrDefault(r => r.ChatId == chatId && r.MessageId == messageId && r.IsSelf == isSelf);
             }
         }
 
         private sealed class Store
         {
             private readonly string _path;
-            private List<TranslationRecord>? _records;
 
             public Store(string path)
             {
@@ -124,17 +123,17 @@ namespace TelegramClient.Translation
             /// <summary>Temporary id → final id of sent messages, for a save that comes after the id changed.</summary>
             public Dictionary<(long ChatId, long MessageId), long> MovedIds { get; } = new();
 
-            public List<TranslationRecord> Load()
+            public List<TranslationRecord> Read()
             {
-                return _records ??= File.Exists(_path)
+                return File.Exists(_path)
                     ? JsonSerializer.Deserialize<List<TranslationRecord>>(File.ReadAllText(_path)) ?? new()
                     : new();
             }
 
-            public void Save()
+            public void Write(List<TranslationRecord> records)
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-                File.WriteAllText(_path, JsonSerializer.Serialize(_records));
+                File.WriteAllText(_path, JsonSerializer.Serialize(records));
             }
         }
     }

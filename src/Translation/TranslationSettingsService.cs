@@ -9,17 +9,14 @@ namespace TelegramClient.Translation
 {
     /// <summary>
     /// Per-chat translation settings, kept per account in translation-settings.json in the account
-    /// folder. Called from the UI thread and from TDLib update threads, so every access takes the
-    /// lock and callers only ever get copies.
+    /// folder and read from there on every call. Called from the UI thread and from TDLib update
+    /// threads, so every access takes the lock.
     /// </summary>
     public sealed class TranslationSettingsService
     {
         private const string FileName = "translation-settings.json";
 
         private readonly object _lock = new();
-
-        /// <summary>Loaded settings, keyed by the settings file path.</summary>
-        private readonly Dictionary<string, Dictionary<long, ChatLanguageInfo>> _accounts = new();
 
         /// <summary>
         /// Answers the stored settings, or the defaults (both directions off) for a chat never saved.
@@ -30,7 +27,7 @@ namespace TelegramClient.Translation
             {
                 var chats = Load(session);
                 return chats.TryGetValue(chatId, out var settings)
-                    ? Copy(settings)
+                    ? settings
                     : new ChatLanguageInfo { ChatId = chatId };
             }
         }
@@ -40,7 +37,7 @@ namespace TelegramClient.Translation
             lock (_lock)
             {
                 var chats = Load(session);
-                chats[settings.ChatId] = Copy(settings);
+                chats[settings.ChatId] = settings;
                 Save(session, chats);
             }
         }
@@ -63,19 +60,12 @@ namespace TelegramClient.Translation
             }
         }
 
-        private Dictionary<long, ChatLanguageInfo> Load(TelegramAccountSession session)
+        private static Dictionary<long, ChatLanguageInfo> Load(TelegramAccountSession session)
         {
             string path = GetFilePath(session);
-            if (_accounts.TryGetValue(path, out var chats))
-            {
-                return chats;
-            }
-
-            chats = File.Exists(path)
+            return File.Exists(path)
                 ? JsonSerializer.Deserialize<Dictionary<long, ChatLanguageInfo>>(File.ReadAllText(path)) ?? new()
                 : new();
-            _accounts[path] = chats;
-            return chats;
         }
 
         private static void Save(TelegramAccountSession session, Dictionary<long, ChatLanguageInfo> chats)
@@ -91,18 +81,6 @@ namespace TelegramClient.Translation
         private static string GetFilePath(TelegramAccountSession session)
         {
             return Path.Combine(Path.GetDirectoryName(session.DatabaseDirectory)!, FileName);
-        }
-
-        private static ChatLanguageInfo Copy(ChatLanguageInfo settings)
-        {
-            return new ChatLanguageInfo
-            {
-                ChatId = settings.ChatId,
-                ReceiveTranslationEnabled = settings.ReceiveTranslationEnabled,
-                ReceiveTargetLanguage = settings.ReceiveTargetLanguage,
-                SendTranslationEnabled = settings.SendTranslationEnabled,
-                SendTargetLanguage = settings.SendTargetLanguage
-            };
         }
     }
 }

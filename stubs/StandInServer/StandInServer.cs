@@ -14,14 +14,14 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 
-namespace StandIn;
+namespace StandInServer;
 
-public sealed class StandInServer
+public sealed class Server
 {
     private readonly HttpListener _listener = new();
     private readonly string? _updateDirectory;
 
-    public StandInServer(int port, string? updateDirectory)
+    public Server(int port, string? updateDirectory)
     {
         _updateDirectory = updateDirectory;
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
@@ -32,7 +32,7 @@ public sealed class StandInServer
         int port = args.Length > 0 ? int.Parse(args[0]) : 18080;
         string? updateDirectory = args.Length > 1 ? Path.GetFullPath(args[1]) : null;
 
-        var server = new StandInServer(port, updateDirectory);
+        var server = new Server(port, updateDirectory);
         server.Start();
         Console.WriteLine($"Stand-in server on http://127.0.0.1:{port}/ (translation: /language/translate/v2, updates: /update/<file> from {updateDirectory ?? "(none)"})");
 

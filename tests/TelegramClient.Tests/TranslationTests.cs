@@ -1,0 +1,387 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using TelegramClient.Controls;
+using TelegramClient.Forms;
+using TelegramClient.Models;
+using TelegramClient.Telegram;
+using TelegramClient.Translation;
+using static TdLib.TdApi;
+
+namespace TelegramClient.Tests;
+
+/// <summary>
+/// The translation jobs through MainForm as Program runs it, with the stand-in translation server
+/// on a free local port; a second free port stands for a stopped server.
+/// </summary>
+public class TranslationTests
+{
+    private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
+    private const string EndpointSetting = "TELEGRAMCLIENT_TRANSLATION_ENDPOINT";
+    private const long CarlosId = 5000000003;
+
+    private static readonly string Endpoint = StartServer();
+    private static readonly string StoppedEndpoint = "http://127.0.0.1:" + FreePort();
+
+    public TranslationTests()
+    {
+        Environment.SetEnvironmentVariable(EndpointSetting, Endpoint);
+    }
+
+    private static string StartServer()
+    {
+        int port = FreePort();
+        new StandInServer.Server(port, null).Start();
+        return "http://127.0.0.1:" + port;
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    private sealed class Window
+    {
+        public MainForm Form = null!;
+        public TelegramAccountManager Manager = null!;
+        public TelegramAccountSession Alice = null!;
+        public TelegramAccountSession? Bob;
+
+        public TextBox Input => Get<TextBox>(Form, "txtMessage");
+        public Label LanguageLabel => Get<Label>(Form, "lblLanguageDirection");
+        public TranslationSettingsService Settings => Get<TranslationSettingsService>(Form, "_translationSettingsService");
+        public MessageBubbleControl[] Bubbles => Get<FlowLayoutPanel>(Form, "lstMessages").Controls.OfType<MessageBubbleControl>().ToArray();
+        public MessageBubbleControl Last => Bubbles.Last();
+
+        public async Task OpenChatAsync(string title)
+        {
+            var chats = Get<ListBox>(Form, "lstChats");
+            await Until(() => chats.Items.OfType<ChatInfo>().Any(c => c.Title == title));
+            chats.SelectedItem = chats.Items.OfType<ChatInfo>().Single(c => c.Title == title);
+            await Until(() => Get<TelegramChatService?>(Form, "_chatService") is { } service
+                && service.CurrentChatId == Get<long>(Form, "_currentChatId") && Bubbles.Length > 0);
+        }
+
+        public void Send(string text)
+        {
+            Input.AppendText(text);
+            typeof(Control).GetMethod("OnKeyDown", Hidden)!.Invoke(Input, [new KeyEventArgs(Keys.Enter)]);
+        }
+
+        /// <summary>
+        /// Clicks the language label; the dialog it opens modally is handled by the given action.
+        /// </summary>
+        public void OpenLanguageDialog(Action<ChatTranslationSettingsForm> act)
+        {
+            SynchronizationContext.Current!.Post(async _ =>
+            {
+                await Until(() => Application.OpenForms.OfType<ChatTranslationSettingsForm>().Any(f => f.Visible));
+                act(Application.OpenForms.OfType<ChatTranslationSettingsForm>().Single());
+            }, null);
+            typeof(Control).GetMethod("OnClick", Hidden)!.Invoke(LanguageLabel, [EventArgs.Empty]);
+        }
+    }
+
+    private static Task WithWindowAsync(bool withBob, Func<Window, Task> body)
+    {
+        var done = new TaskCompletionSource<bool>();
+        var thread = new Thread(() =>
+        {
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            SynchronizationContext.Current!.Post(async _ =>
+            {
+                StandIn.NewManager().Dispose();
+                var window = new Window { Form = new MainForm() };
+                window.Manager = Get<TelegramAccountManager>(window.Form, "_accountManager");
+                try
+                {
+                    window.Form.Show();
+                    await Until(() => !Application.OpenForms.OfType<TelegramAccountLoadingForm>().Any());
+                    window.Alice = await StandIn.SignInAsync(window.Manager);
+                    if (withBob)
+                    {
+                        window.Bob = await StandIn.SignInAsync(window.Manager);
+                        window.Manager.SetCurrentSession(window.Alice);
+                    }
+                    await body(window);
+                    done.SetResult(true);
+                }
+                catch (Exception ex)
+                {
+                    done.TrySetException(ex);
+                }
+                finally
+                {
+                    window.Manager.Dispose();
+                    window.Form.Dispose();
+                    Application.ExitThread();
+                }
+            }, null);
+            Application.Run();
+        });
+        thread.SetApartmentState(ApartmentState.STA);
+        thread.Start();
+        return done.Task;
+    }
+
+    private static T Get<T>(object owner, string field)
+    {
+        return (T)owner.GetType().GetField(field, Hidden)!.GetValue(owner)!;
+    }
+
+    private static MessageInfo Message(MessageBubbleControl bubble) => Get<MessageInfo>(bubble, "_message");
+
+    private static string? Translation(MessageBubbleControl bubble) => Get<TextBox?>(bubble, "_translatedTextBox")?.Text;
+
+    private static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
+
+    private static async Task Until(Func<Task<bool>> condition)
+    {
+        for (int i = 0; i < 200; i++)
+        {
+            if (await condition())
+            {
+                return;
+            }
+            await Task.Delay(50);
+        }
+        throw new TimeoutException("The window did not get there.");
+    }
+
+    private static async Task<TdLib.TdApi.Message> NewestAsync(TelegramAccountSession session, long chatId)
+    {
+        Messages page = await session.ExecuteAsync(new GetChatHistory { ChatId = chatId, Limit = 1 });
+        return page.Messages_[0];
+    }
+
+    private static string TextOf(TdLib.TdApi.Message message) => ((MessageContent.MessageText)message.Content).Text.Text;
+
+    private static Button Button(Form form, string text) => form.Controls.OfType<Button>().Single(b => b.Text == text);
+
+    [Fact]
+    public Task LanguageLabelOpensTheDialogAndItsChoiceIsSavedForThatChat()
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            await w.OpenChatAsync("Bob Miller");
+
+            w.OpenLanguageDialog(dialog =>
+            {
+                dialog.Controls.OfType<CheckBox>().First().Checked = true;
+                dialog.Controls.OfType<ComboBox>().First().Text = "英语";
+                Button(dialog, "确定").PerformClick();
+            });
+
+            Assert.Equal("接收：🇬🇧 英语  |  发送：关闭", w.LanguageLabel.Text);
+            ChatLanguageInfo saved = new TranslationSettingsService().GetChatSettings(w.Alice, StandIn.BobId);
+            Assert.Equal((true, "en", false), (saved.ReceiveTranslationEnabled, saved.ReceiveTargetLanguage, saved.SendTranslationEnabled));
+        });
+    }
+
+    [Fact]
+    public Task ReceivedTextIsTranslatedInHistoryAndWhenItArrivesWithTheChatOpenOrClosed()
+    {
+        return WithWindowAsync(true, async w =>
+        {
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, ReceiveTranslationEnabled = true });
+            await w.OpenChatAsync("Bob Miller");
+            MessageBubbleControl history = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
+            await Until(() => Translation(history) == "译文：[zh-CN] " + Message(history).Text);
+            Assert.All(w.Bubbles.Where(b => Message(b).IsOutgoing), b => Assert.Null(Translation(b)));
+
+            string open = "open " + Guid.NewGuid().ToString("N");
+            await new TelegramMessageSendHandler().SendTextAsync(w.Bob!, StandIn.AliceId, open);
+            await Until(() => Message(w.Last).Text == open && Translation(w.Last) == "译文：[zh-CN] " + open);
+
+            await w.OpenChatAsync("Carlos Mendes");
+            string closed = "closed " + Guid.NewGuid().ToString("N");
+            await new TelegramMessageSendHandler().SendTextAsync(w.Bob!, StandIn.AliceId, closed);
+            long closedId = 0;
+            await Until(async () => TextOf(await NewestAsync(w.Alice, StandIn.BobId)) == closed
+                && (closedId = (await NewestAsync(w.Alice, StandIn.BobId)).Id) != 0
+                && await new TranslationDatabase(w.Alice).GetLatestReceivedTranslationAsync(StandIn.BobId, closedId) != null);
+
+            // With the server stopped the reopened chat can only show what was stored on arrival.
+            Environment.SetEnvironmentVariable(EndpointSetting, StoppedEndpoint);
+            await w.OpenChatAsync("Bob Miller");
+            await Until(() => w.Last.MessageId == closedId && Translation(w.Last) == "译文：[zh-CN] " + closed);
+        });
+    }
+
+    [Fact]
+    public Task SentTextGoesOutTranslatedAndTheOwnBubbleKeepsTheOriginalWithItAfterReopening()
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
+            await w.OpenChatAsync("Bob Miller");
+            string text = "今晚一起吃饭吗 " + Guid.NewGuid().ToString("N");
+
+            w.Send(text);
+
+            await Until(async () => TextOf(await NewestAsync(w.Alice, StandIn.BobId)) == "[en] " + text);
+            long sentId = (await NewestAsync(w.Alice, StandIn.BobId)).Id;
+            await Until(() => w.Last.MessageId == sentId && Message(w.Last).Text == text && Translation(w.Last) == "译文：[en] " + text);
+
+            await w.OpenChatAsync("Carlos Mendes");
+            await w.OpenChatAsync("Bob Miller");
+            await Until(() => Message(w.Last).Text == text && Translation(w.Last) == "译文：[en] " + text);
+        });
+    }
+
+    [Fact]
+    public Task EditingWithSendTranslationOnSendsTheNewTextTranslated()
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
+            await w.OpenChatAsync("Bob Miller");
+            w.Send("first " + Guid.NewGuid().ToString("N"));
+            await Until(async () => w.Last.MessageId == (await NewestAsync(w.Alice, StandIn.BobId)).Id && Translation(w.Last) != null);
+            MessageBubbleControl bubble = w.Last;
+
+            Get<MessageSendController>(w.Form, "_messageSendController").BeginEdit(Message(bubble));
+            w.Input.Clear();
+            w.Send("second");
+
+            await Until(async () => TextOf(await NewestAsync(w.Alice, StandIn.BobId)) == "[en] second");
+            await Until(() => Message(bubble).Text == "second" && Translation(bubble) == "译文：[en] second");
+            // TDLib's report of the new content arrives on its own; it must not replace the typed text.
+            await Task.Delay(500);
+            Assert.Equal(("second", "译文：[en] second"), (Message(bubble).Text, Translation(bubble)));
+        });
+    }
+
+    [Fact]
+    public Task DisableAllInTheDialogTurnsOffEveryChatOfThatAccountOnly()
+    {
+        return WithWindowAsync(true, async w =>
+        {
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, ReceiveTranslationEnabled = true, SendTranslationEnabled = true });
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
+            w.Settings.SaveChatSettings(w.Bob!, new ChatLanguageInfo { ChatId = StandIn.AliceId, ReceiveTranslationEnabled = true });
+            await w.OpenChatAsync("Bob Miller");
+
+            w.OpenLanguageDialog(dialog => Button(dialog, "全部关闭").PerformClick());
+
+            Assert.Equal("接收：关闭  |  发送：关闭", w.LanguageLabel.Text);
+            Assert.All(new[] { StandIn.BobId, CarlosId }.Select(id => w.Settings.GetChatSettings(w.Alice, id)),
+                s => Assert.False(s.ReceiveTranslationEnabled || s.SendTranslationEnabled));
+            Assert.True(w.Settings.GetChatSettings(w.Bob!, StandIn.AliceId).ReceiveTranslationEnabled);
+        });
+    }
+
+    [Fact]
+    public Task WithTheTranslationServerStoppedSendingSaysWhyAndSendsNothing()
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            Environment.SetEnvironmentVariable(EndpointSetting, StoppedEndpoint);
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
+            await w.OpenChatAsync("Bob Miller");
+            long newestBefore = (await NewestAsync(w.Alice, StandIn.BobId)).Id;
+
+            w.Send("not without translation");
+
+            // Mono's message box is a form of this name.
+            Form? box = null;
+            await Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null);
+            string shown = (string)box!.GetType().GetField("msgbox_text", Hidden)!.GetValue(box)!;
+            box.DialogResult = DialogResult.OK;
+
+            Assert.StartsWith("发送消息失败：", shown);
+            Assert.Contains("无法连接翻译服务 " + StoppedEndpoint, shown);
+            Assert.Equal("not without translation", w.Input.Text);
+            Assert.Equal(newestBefore, (await NewestAsync(w.Alice, StandIn.BobId)).Id);
+        });
+    }
+
+    [Theory]
+    [InlineData("", "en", "The request is missing a valid API key.")]
+    [InlineData("key", "", "Missing required field target.")]
+    public async Task TranslatorReportsTheServersErrorMessage(string key, string target, string message)
+    {
+        var credentials = new TranslationCredentialManager();
+        credentials.Set(new TranslationCredential { Provider = TranslationProvider.Google, ApiKey = key });
+        var service = new TranslationService(credentials, TranslationProvider.Google);
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => service.TranslateAsync("你好", target));
+
+        Assert.Equal("翻译失败：" + message, error.Message);
+    }
+
+    [Theory]
+    [InlineData(true, "zh-CN", "译文：stored")]
+    [InlineData(false, "zh-CN", "译文：[zh-CN] {0}")]
+    [InlineData(true, "en", "译文：[zh-CN] {0}")]
+    public Task HistoryUsesTheStoredTranslationOnlyForTheSameTextAndLanguage(bool sameText, string storedLanguage, string expected)
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            await w.OpenChatAsync("Carlos Mendes");
+            MessageBubbleControl bubble = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
+            MessageInfo message = Message(bubble);
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
+            await new TranslationDatabase(w.Alice).SaveTranslationAsync(new TranslationRecord
+            {
+                ChatId = CarlosId,
+                MessageId = message.MessageId,
+                SourceText = sameText ? message.Text : "older text",
+                TranslatedText = "stored",
+                TargetLanguage = storedLanguage
+            });
+
+            Get<MessageTranslationHandler>(w.Form, "_messageTranslationHandler").TranslateReceivedMessage(w.Alice, message, isHistoryMessage: true, isVisible: false);
+
+            await Until(() => Translation(bubble) == string.Format(expected, message.Text));
+        });
+    }
+
+    [Theory]
+    [InlineData(true, true, true)]
+    [InlineData(false, false, true)]
+    [InlineData(false, true, false)]
+    public Task OwnMessagesNonTextAndChatsWithReceiveOffAreNotTranslated(bool outgoing, bool isText, bool receiveOn)
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            await w.OpenChatAsync("Carlos Mendes");
+            MessageBubbleControl bubble = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
+            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = receiveOn });
+            var message = new MessageInfo { ChatId = CarlosId, MessageId = bubble.MessageId, Text = Message(bubble).Text, IsOutgoing = outgoing, IsText = isText };
+
+            Get<MessageTranslationHandler>(w.Form, "_messageTranslationHandler").TranslateReceivedMessage(message);
+
+            await Task.Delay(1000);
+            Assert.Null(Translation(bubble));
+        });
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task SentSnapshotEndsUpUnderTheFinalIdWhicheverComesFirst(bool savedFirst)
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "translation-" + Guid.NewGuid().ToString("N"));
+        using var session = new TelegramAccountSession("t", Path.Combine(folder, "database"), Path.Combine(folder, "files"), persistent: true);
+        var database = new TranslationDatabase(session);
+        var snapshot = new TranslationRecord { ChatId = 1, MessageId = 10, IsSelf = true, SourceText = "你好", TranslatedText = "[en] 你好" };
+
+        if (savedFirst)
+        {
+            await database.SaveTranslationAsync(snapshot);
+        }
+        await new TranslationDatabase(session).UpdateMessageIdAsync(1, 10, 11);
+        if (!savedFirst)
+        {
+            await database.SaveTranslationAsync(snapshot);
+        }
+
+        Assert.Null(await database.GetLatestSelfTranslationAsync(1, 10));
+        Assert.Equal("[en] 你好", (await database.GetLatestSelfTranslationAsync(1, 11))!.TranslatedText);
+    }
+}
