@@ -18,19 +18,6 @@ public class MediaTests
         return await new TelegramChatService(session).LoadChatAsync(chats.Single(c => c.Title == title).ChatId);
     }
 
-    /// <summary>
-    /// The owner window MainForm is to MessageMediaHandler. Mono's WinForms puts its own context on
-    /// the thread that makes a control, and with no message loop here awaits would never resume on
-    /// it, so the test's context is put back.
-    /// </summary>
-    private static Form NewOwner()
-    {
-        SynchronizationContext? context = SynchronizationContext.Current;
-        var owner = new Form();
-        SynchronizationContext.SetSynchronizationContext(context);
-        return owner;
-    }
-
     private static byte[] StandInFile(string name)
     {
         return System.IO.File.ReadAllBytes(Path.Combine(AppContext.BaseDirectory, "TdLibStandIn", name));
@@ -87,24 +74,27 @@ public class MediaTests
     }
 
     [Fact]
-    public async Task PhotoOpensInOnePreviewWindowUntilItIsClosed()
+    public Task PhotoOpensInOnePreviewWindowUntilItIsClosed()
     {
-        using var manager = StandIn.NewManager();
-        TelegramAccountSession session = await StandIn.SignInAsync(manager);
-        MessageInfo photo = (await LoadChatAsync(session, "Bob Miller")).First(m => m.IsPhoto);
-        using Form owner = NewOwner();
-        var handler = new MessageMediaHandler(owner);
+        return MainWindow.OnUiThreadAsync(async () =>
+        {
+            using var manager = StandIn.NewManager();
+            TelegramAccountSession session = await StandIn.SignInAsync(manager);
+            MessageInfo photo = (await LoadChatAsync(session, "Bob Miller")).First(m => m.IsPhoto);
+            using var owner = new Form();
+            var handler = new MessageMediaHandler(owner);
 
-        handler.OpenImage(photo.MediaFilePath!);
-        handler.OpenImage(photo.MediaFilePath!);
-        ImagePreviewForm preview = Assert.Single(Application.OpenForms.OfType<ImagePreviewForm>());
-        Assert.True(preview.Visible);
-        preview.Close();
-        handler.OpenImage(photo.MediaFilePath!);
-        ImagePreviewForm reopened = Assert.Single(Application.OpenForms.OfType<ImagePreviewForm>());
-        reopened.Close();
+            handler.OpenImage(photo.MediaFilePath!);
+            handler.OpenImage(photo.MediaFilePath!);
+            ImagePreviewForm preview = Assert.Single(Application.OpenForms.OfType<ImagePreviewForm>());
+            Assert.True(preview.Visible);
+            preview.Close();
+            handler.OpenImage(photo.MediaFilePath!);
+            ImagePreviewForm reopened = Assert.Single(Application.OpenForms.OfType<ImagePreviewForm>());
+            reopened.Close();
 
-        Assert.NotSame(preview, reopened);
+            Assert.NotSame(preview, reopened);
+        });
     }
 
     [Fact]
@@ -190,45 +180,53 @@ public class MediaTests
     }
 
     [Fact]
-    public async Task DocumentDownloadFillsTheMessageSoTheNextClickOpensIt()
+    public Task DocumentDownloadFillsTheMessageSoTheNextClickOpensIt()
     {
-        using var manager = StandIn.NewManager();
-        TelegramAccountSession session = await StandIn.SignInAsync(manager);
-        MessageInfo document = (await LoadChatAsync(session, "Carlos Mendes")).First(m => m.IsDocument);
-        using Form owner = NewOwner();
-        Assert.False(document.IsMediaDownloaded);
+        return MainWindow.OnUiThreadAsync(async () =>
+        {
+            using var manager = StandIn.NewManager();
+            TelegramAccountSession session = await StandIn.SignInAsync(manager);
+            MessageInfo document = (await LoadChatAsync(session, "Carlos Mendes")).First(m => m.IsDocument);
+            using var owner = new Form();
+            Assert.False(document.IsMediaDownloaded);
 
-        Assert.True(await new MessageMediaHandler(owner).DownloadDocumentAsync(session, document));
+            Assert.True(await new MessageMediaHandler(owner).DownloadDocumentAsync(session, document));
 
-        Assert.True(document.IsMediaDownloaded);
-        Assert.Equal(StandInFile("document.pdf"), System.IO.File.ReadAllBytes(document.MediaFilePath!));
+            Assert.True(document.IsMediaDownloaded);
+            Assert.Equal(StandInFile("document.pdf"), System.IO.File.ReadAllBytes(document.MediaFilePath!));
+        });
     }
 
     [Fact]
-    public async Task StickerBubblePlaysItsTgsFile()
+    public Task StickerBubblePlaysItsTgsFile()
     {
-        using var manager = StandIn.NewManager();
-        TelegramAccountSession session = await StandIn.SignInAsync(manager);
-        MessageInfo sticker = (await LoadChatAsync(session, "Bob Miller")).First(m => m.IsSticker);
+        return MainWindow.OnUiThreadAsync(async () =>
+        {
+            using var manager = StandIn.NewManager();
+            TelegramAccountSession session = await StandIn.SignInAsync(manager);
+            MessageInfo sticker = (await LoadChatAsync(session, "Bob Miller")).First(m => m.IsSticker);
 
-        using var bubble = new MessageBubbleControl(sticker);
+            using var bubble = new MessageBubbleControl(sticker);
 
-        // Mono's WinForms timers tick only on its first UI thread, so the frames that follow are
-        // not awaited here; the first one is drawn on load.
-        TgsAnimationControl animation = Descendants(bubble).OfType<TgsAnimationControl>().Single();
-        Assert.NotNull(animation.Controls.OfType<PictureBox>().Single().Image);
+            TgsAnimationControl animation = Descendants(bubble).OfType<TgsAnimationControl>().Single();
+            Assert.NotNull(animation.Controls.OfType<PictureBox>().Single().Image);
+        });
     }
 
     [Fact]
-    public void BrokenTgsStickerFallsBackToAText()
+    public Task BrokenTgsStickerFallsBackToAText()
     {
-        string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tgs");
-        System.IO.File.WriteAllText(path, "not gzip");
-        var sticker = new MessageInfo { IsSticker = true, Text = "⭐", MediaFilePath = path };
+        return MainWindow.OnUiThreadAsync(() =>
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".tgs");
+            System.IO.File.WriteAllText(path, "not gzip");
+            var sticker = new MessageInfo { IsSticker = true, Text = "⭐", MediaFilePath = path };
 
-        using var bubble = new MessageBubbleControl(sticker);
+            using var bubble = new MessageBubbleControl(sticker);
 
-        Assert.Empty(Descendants(bubble).OfType<TgsAnimationControl>());
+            Assert.Empty(Descendants(bubble).OfType<TgsAnimationControl>());
+            return Task.CompletedTask;
+        });
     }
 
     private static IEnumerable<Control> Descendants(Control control)
