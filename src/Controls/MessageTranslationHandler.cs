@@ -112,7 +112,7 @@ public sealed class MessageTranslationHandler
             if (isHistoryMessage)
             {
                 var stored = await database.GetLatestReceivedTranslationAsync(chatId, messageId).ConfigureAwait(false);
-                if (stored != null && !stored.IsDeleted && stored.SourceText == text && stored.TargetLanguage == target)
+                if (stored != null && stored.SourceText == text && stored.TargetLanguage == target)
                 {
                     translated = stored.TranslatedText;
                 }

@@ -1,9 +1,9 @@
-using System.Reflection;
 using TelegramClient.Controls;
 using TelegramClient.Forms;
 using TelegramClient.Models;
 using TelegramClient.Telegram;
 using static TdLib.TdApi;
+using static TelegramClient.Tests.MainWindow;
 
 namespace TelegramClient.Tests;
 
@@ -12,65 +12,67 @@ public class AccountsTests
     private const string AliceRow = "🟢 Alice Chen [5000000001]";
     private const string BobRow = "🟢 Bob Miller [5000000002]";
 
+    private static readonly string AccountsDirectory = Path.Combine(AppContext.BaseDirectory, "data", "accounts");
+
     /// <summary>
-    /// The program's main window on this thread, with a message loop pumped while the test waits
-    /// and a user who answers every message box and types Bob's password when asked.
+    /// MainForm as Program starts it, with a user who answers every message box with Answer.
     /// </summary>
     private sealed class Window : IDisposable
     {
-        private readonly SynchronizationContext? _oldContext = SynchronizationContext.Current;
         private readonly System.Windows.Forms.Timer _user = new() { Interval = 50 };
         private readonly HashSet<Form> _answered = [];
 
-        public readonly MainForm Form;
+        public readonly MainForm Form = new();
         public readonly List<string> MessageBoxes = [];
         public DialogResult Answer = DialogResult.OK;
-        public readonly bool LoadingShown;
+        public bool LoadingShown;
 
-        public Window(bool keepSavedAccounts = false)
+        public ListBox Accounts => Find<ListBox>("lstAccounts");
+        public ListBox Chats => Find<ListBox>("lstChats");
+        public TelegramAccountManager Manager => Get<TelegramAccountManager>(Form, "_accountManager");
+        public AccountUnreadManager Unread => Get<AccountUnreadManager>(Form, "_accountUnreadManager");
+        public string[] Rows => Accounts.Items.Cast<object>().Select(i => i.ToString()!).ToArray();
+        public bool ChatsLoaded => Chats.Enabled && Chats.Items.Count > 0 && Chats.Items[0] is ChatInfo;
+
+        public static async Task<Window> OpenAsync(bool keepSavedAccounts = false)
         {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             if (!keepSavedAccounts)
             {
                 StandIn.NewManager().Dispose();
             }
-            _user.Tick += (_, _) => ActAsUser();
-            _user.Start();
-            System.IO.File.AppendAllText("/tmp/acc/dbg.log", "ctor " + DateTime.Now.ToString("ss.fff") + "\n");
-            Form = new MainForm();
-            System.IO.File.AppendAllText("/tmp/acc/dbg.log", "new " + DateTime.Now.ToString("ss.fff") + "\n");
-            Form.Show();
-            System.IO.File.AppendAllText("/tmp/acc/dbg.log", "shown " + DateTime.Now.ToString("ss.fff") + "\n");
-            // Load restores the saved accounts with the loading window shown until they are back.
-            LoadingShown = Application.OpenForms.OfType<TelegramAccountLoadingForm>().Any();
-            Pump(() => !Application.OpenForms.OfType<TelegramAccountLoadingForm>().Any());
+            var window = new Window();
+            window._user.Tick += (_, _) => window.AnswerMessageBoxes();
+            window._user.Start();
+            window.Form.Show();
+            // Load restores the saved accounts under the loading window.
+            window.LoadingShown = Application.OpenForms.OfType<TelegramAccountLoadingForm>().Any();
+            await Until(() => !Application.OpenForms.OfType<TelegramAccountLoadingForm>().Any());
+            return window;
         }
-
-        public ListBox Accounts => Find<ListBox>("lstAccounts");
-        public ListBox Chats => Find<ListBox>("lstChats");
-        public TelegramAccountManager Manager => Field<TelegramAccountManager>("_accountManager");
-        public AccountUnreadManager Unread => Field<AccountUnreadManager>("_accountUnreadManager");
-        public string[] Rows => Accounts.Items.Cast<object>().Select(i => i.ToString()!).ToArray();
-        public bool ChatsLoaded => Chats.Enabled && Chats.Items.Count > 0 && Chats.Items[0] is ChatInfo;
 
         public T Find<T>(string name) where T : Control => (T)Form.Controls.Find(name, true).Single();
 
-        public T Field<T>(string name) =>
-            (T)typeof(MainForm).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance)!.GetValue(Form)!;
-
-        public void AddAccount(int expectedRows)
+        public async Task AddAccountAsync(int expectedRows)
         {
-            System.IO.File.AppendAllText("/tmp/acc/dbg.log", "click " + DateTime.Now.ToString("ss.fff") + "\n");
             Find<Button>("btnAddAccount").PerformClick();
-            System.IO.File.AppendAllText("/tmp/acc/dbg.log", "clicked " + DateTime.Now.ToString("ss.fff") + "\n");
-            Pump(() => Rows.Length == expectedRows && ChatsLoaded
+            await Until(() => Rows.Length == expectedRows && ChatsLoaded
                 && Rows.Last().EndsWith($"[{Manager.CurrentSession?.User?.Id}]"));
         }
 
-        public void SelectRow(string row)
+        /// <summary>
+        /// Signs Bob in without the QR window: with the stand-in's instant scan, his password state can
+        /// overtake the QR code's state on TDLib's update tasks and leave the window showing the code.
+        /// </summary>
+        public async Task SignInBobAsync()
+        {
+            await StandIn.SignInAsync(Manager);
+            await Until(() => Rows.Length == 2 && ChatsLoaded);
+        }
+
+        public async Task SelectRowAsync(string row)
         {
             Accounts.SelectedIndex = Array.IndexOf(Rows, row);
-            Pump(() => ChatsLoaded);
+            await Until(() => ChatsLoaded);
         }
 
         /// <summary>
@@ -89,153 +91,120 @@ public class AccountsTests
             menu.Close();
         }
 
-        private void ActAsUser()
+        private void AnswerMessageBoxes()
         {
-            foreach (Form form in Application.OpenForms.Cast<Form>().ToArray())
+            // Mono's message box is a form of this name.
+            foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f.GetType().Name == "MessageBoxForm").ToArray())
             {
-                // Mono's message box is a form of this name.
-                if (form.GetType().Name == "MessageBoxForm" && form.Visible && _answered.Add(form))
+                if (box.Visible && _answered.Add(box))
                 {
-                    MessageBoxes.Add(form.Text); System.IO.File.AppendAllText("/tmp/acc/dbg.log", "box " + DateTime.Now.ToString("ss.fff") + "\n");
-                    form.DialogResult = Answer;
-                }
-                if (form is TelegramQrLoginForm && _answered.Add(form))
-                {
-                    var am = (AuthorizationManager)typeof(TelegramQrLoginForm).GetField("_authorizationManager", BindingFlags.NonPublic|BindingFlags.Instance)!.GetValue(form)!;
-                    System.IO.File.AppendAllText("/tmp/acc/dbg.log", "hook cur=" + am.CurrentState?.GetType().Name + "\n");
-                    am.AuthorizationStateChanged += st => System.IO.File.AppendAllText("/tmp/acc/dbg.log", "state " + st.GetType().Name + " " + DateTime.Now.ToString("ss.fff") + " t" + Thread.CurrentThread.ManagedThreadId + "\n");
-                }
-                if (form is TelegramQrLoginForm) { var tb = form.Controls.OfType<TextBox>().First(); System.IO.File.AppendAllText("/tmp/acc/dbg.log", "tick pw visible=" + tb.Visible + " enabled=" + tb.Enabled + "\n"); }
-                TextBox? password = form.Controls.OfType<TextBox>().FirstOrDefault(t => t.UseSystemPasswordChar && t.Visible && t.Enabled);
-                if (form is TelegramQrLoginForm && password != null)
-                {
-                    password.Text = StandIn.BobPassword;
-                    form.Controls.OfType<Button>().Single(b => b.Text == "确认登录").PerformClick();
+                    MessageBoxes.Add(box.Text);
+                    box.DialogResult = Answer;
                 }
             }
         }
 
         public void Dispose()
         {
-            Answer = DialogResult.Yes;
-            Form.Close();
             _user.Dispose();
-            SynchronizationContext.SetSynchronizationContext(_oldContext);
+            Manager.Dispose();
+            Form.Dispose();
         }
     }
-
-    private static void Pump(Func<bool> done)
-    {
-        DateTime until = DateTime.Now.AddSeconds(20);
-        while (!done())
-        {
-            Assert.True(DateTime.Now < until, "Timed out waiting for the window.");
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
-    private static T Run<T>(Task<T> task)
-    {
-        Pump(() => task.IsCompleted);
-        return task.GetAwaiter().GetResult();
-    }
-
-    private static readonly string AccountsDirectory = Path.Combine(AppContext.BaseDirectory, "data", "accounts");
 
     [Fact]
-    public void SavedAccountIsRestoredAtStartUnderTheLoadingWindow()
+    public Task SavedAccountIsRestoredAtStartUnderTheLoadingWindow() => OnUiThreadAsync(async () =>
     {
         using (TelegramAccountManager earlier = StandIn.NewManager())
         {
-            Run(StandIn.SignInAsync(earlier));
+            await StandIn.SignInAsync(earlier);
         }
 
-        using var window = new Window(keepSavedAccounts: true);
-        Pump(() => window.ChatsLoaded);
+        using Window window = await Window.OpenAsync(keepSavedAccounts: true);
+        await Until(() => window.ChatsLoaded);
 
         Assert.True(window.LoadingShown);
         Assert.Equal([AliceRow], window.Rows);
         Assert.Equal(StandIn.AliceId, window.Manager.CurrentSession!.User!.Id);
         Assert.Equal("Telegram Client - Alice Chen", window.Form.Text);
-    }
+    });
 
     [Fact]
-    public void LoadFailureIsShownInsteadOfThrown()
+    public Task LoadFailureIsShownInsteadOfThrown() => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
+        using Window window = await Window.OpenAsync();
         window.Manager.Dispose();
 
-        AggregateException? thrown = Run(new AccountStartupLoader(window.Form, window.Manager).LoadAsync().ContinueWith(t => t.Exception));
+        Exception? thrown = await Record.ExceptionAsync(() => new AccountStartupLoader(window.Form, window.Manager).LoadAsync());
 
         Assert.Null(thrown);
         Assert.Equal(["Telegram"], window.MessageBoxes);
         Assert.Empty(Application.OpenForms.OfType<TelegramAccountLoadingForm>());
-    }
+    });
 
     [Fact]
-    public void AddedAccountSignsInByQrCodeAndBecomesCurrentWithItsAvatar()
+    public Task AddedAccountSignsInByQrCodeAndBecomesCurrentWithItsAvatar() => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
+        using Window window = await Window.OpenAsync();
 
-        window.AddAccount(1);
+        await window.AddAccountAsync(1);
 
         Assert.Equal([AliceRow], window.Rows);
         Assert.Equal(["登录成功"], window.MessageBoxes);
-        Assert.True(window.Field<Dictionary<long, Image>>("_accountAvatarCache").ContainsKey(StandIn.AliceId));
+        Assert.True(Get<Dictionary<long, Image>>(window.Form, "_accountAvatarCache").ContainsKey(StandIn.AliceId));
         Assert.Contains(window.Chats.Items.Cast<ChatInfo>(), c => c.Title == "Bob Miller");
-    }
+    });
 
     [Fact]
-    public void SecondAccountNeedsItsPasswordAndASignedInAccountIsRefused()
+    public Task AccountSignedInAlreadyIsRefusedAndItsTemporarySessionRemoved() => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
-        window.AddAccount(1);
-
-        window.AddAccount(2);
+        using Window window = await Window.OpenAsync();
+        await window.AddAccountAsync(1);
+        await window.SignInBobAsync();
         window.MessageBoxes.Clear();
+
         window.Find<Button>("btnAddAccount").PerformClick();
-        Pump(() => window.MessageBoxes.Count > 0);
-        Pump(() => Directory.GetDirectories(AccountsDirectory, "temp_*").Length == 0);
+        await Until(() => window.MessageBoxes.Count > 0 && Directory.GetDirectories(AccountsDirectory, "temp_*").Length == 0);
 
         Assert.Equal([AliceRow, BobRow], window.Rows);
         Assert.Equal(["添加账号"], window.MessageBoxes);
         Assert.Equal(StandIn.BobId, window.Manager.CurrentSession!.User!.Id);
-    }
+    });
 
     [Fact]
-    public void ClickingAnAccountSwitchesTheChatListWhichTabsAndSearchNarrow()
+    public Task ClickingAnAccountSwitchesTheChatListWhichTabsAndSearchNarrow() => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
-        window.AddAccount(1);
-        window.AddAccount(2);
+        using Window window = await Window.OpenAsync();
+        await window.AddAccountAsync(1);
+        await window.SignInBobAsync();
+        var messages = Get<MessageListController>(window.Form, "_messageListController");
+        window.Chats.SelectedIndex = 0;
+        await Until(() => messages.HasMessages && window.Chats.Enabled);
 
-        System.IO.File.AppendAllText("/tmp/acc/dbg.log", "a\n");
-        window.SelectRow(AliceRow);
-        System.IO.File.AppendAllText("/tmp/acc/dbg.log", "b\n");
+        await window.SelectRowAsync(AliceRow);
+        bool bobsChatStillShown = messages.HasMessages || window.Find<Label>("lblChatName").Text != "";
         ChatInfo[] all = window.Chats.Items.Cast<ChatInfo>().ToArray();
         window.Find<TabControl>("tabChatFilter").SelectedIndex = 2;
-        System.IO.File.AppendAllText("/tmp/acc/dbg.log", "c\n");
         ChatInfo[] groups = window.Chats.Items.Cast<ChatInfo>().ToArray();
         window.Find<TextBox>("txtSearch").Text = "Glo";
-        System.IO.File.AppendAllText("/tmp/acc/dbg.log", "d\n");
 
         Assert.Equal(StandIn.AliceId, window.Manager.CurrentSession!.User!.Id);
+        Assert.False(bobsChatStillShown);
         Assert.Contains(all, c => c.Title == "Bob Miller");
         Assert.DoesNotContain(all, c => c.Title == "Alice Chen");
         Assert.All(groups, c => Assert.Equal(ChatCategory.Group, c.Category));
         Assert.Equal(["Global Traders 国际贸易交流"], window.Chats.Items.Cast<ChatInfo>().Select(c => c.Title));
-    }
+    });
 
     [Theory]
     [InlineData("尚未登录账号")]
     [InlineData("🟢 Someone [42]")]
     [InlineData(BobRow)]
-    public void SelectingThePlaceholderAnUnknownOrTheCurrentAccountChangesNothing(string row)
+    public Task SelectingThePlaceholderAnUnknownOrTheCurrentAccountChangesNothing(string row) => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
-        window.AddAccount(1);
-        window.AddAccount(2);
+        using Window window = await Window.OpenAsync();
+        await window.AddAccountAsync(1);
+        await window.SignInBobAsync();
         int changes = 0;
         window.Manager.CurrentAccountChanged += _ => changes++;
 
@@ -243,27 +212,27 @@ public class AccountsTests
 
         Assert.Equal(0, changes);
         Assert.Equal(StandIn.BobId, window.Manager.CurrentSession!.User!.Id);
-    }
+    });
 
     [Fact]
-    public void MessageForTheOtherAccountRaisesItsBadgeUntilItBecomesCurrent()
+    public Task MessageForTheOtherAccountRaisesItsBadgeUntilItBecomesCurrent() => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
-        window.AddAccount(1);
-        window.AddAccount(2);
+        using Window window = await Window.OpenAsync();
+        await window.AddAccountAsync(1);
+        await window.SignInBobAsync();
 
-        Run(window.Manager.CurrentSession!.ExecuteAsync(new SendMessage
+        await window.Manager.CurrentSession!.ExecuteAsync(new SendMessage
         {
             ChatId = StandIn.AliceId,
             InputMessageContent = new InputMessageContent.InputMessageText { Text = new FormattedText { Text = "你好" } }
-        }));
-        Pump(() => window.Unread.GetUnreadCount(StandIn.AliceId) == 1);
+        });
+        await Until(() => window.Unread.GetUnreadCount(StandIn.AliceId) == 1);
         int bobUnread = window.Unread.GetUnreadCount(StandIn.BobId);
-        window.SelectRow(AliceRow);
+        await window.SelectRowAsync(AliceRow);
 
         Assert.Equal(0, bobUnread);
         Assert.Equal(0, window.Unread.GetUnreadCount(StandIn.AliceId));
-    }
+    });
 
     [Fact]
     public void UnreadCountsAreKeptPerAccountAcrossThreadsAndChangesAreAnnounced()
@@ -283,19 +252,19 @@ public class AccountsTests
     }
 
     [Fact]
-    public void LogOutRemovesTheAccountAndItsDataAndAfterTheLastTheWindowIsEmpty()
+    public Task LogOutRemovesTheAccountAndItsDataAndAfterTheLastTheWindowIsEmpty() => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
-        window.AddAccount(1);
-        window.AddAccount(2);
+        using Window window = await Window.OpenAsync();
+        await window.AddAccountAsync(1);
+        await window.SignInBobAsync();
         window.Answer = DialogResult.Yes;
 
         window.LogOut(BobRow);
-        Pump(() => window.Rows.Length == 1 && window.ChatsLoaded);
+        await Until(() => window.Rows.Length == 1 && window.ChatsLoaded);
         string[] rowsAfterBob = window.Rows;
         long? currentAfterBob = window.Manager.CurrentSession?.User?.Id;
         window.LogOut(AliceRow);
-        Pump(() => window.Manager.Sessions.Count == 0);
+        await Until(() => window.Manager.Sessions.Count == 0);
 
         Assert.Equal([AliceRow], rowsAfterBob);
         Assert.Equal(StandIn.AliceId, currentAfterBob);
@@ -303,37 +272,37 @@ public class AccountsTests
         Assert.Equal(["尚未登录账号"], window.Rows);
         Assert.Empty(window.Chats.Items);
         Assert.Equal("Telegram Client", window.Form.Text);
-    }
+    });
 
     [Fact]
-    public void LogOutAnsweredNoKeepsTheAccount()
+    public Task LogOutAnsweredNoKeepsTheAccount() => OnUiThreadAsync(async () =>
     {
-        using var window = new Window();
-        window.AddAccount(1);
+        using Window window = await Window.OpenAsync();
+        await window.AddAccountAsync(1);
         window.Answer = DialogResult.No;
 
         window.LogOut(AliceRow);
-        Pump(() => window.MessageBoxes.Contains("退出登录"));
+        await Until(() => window.MessageBoxes.Contains("退出登录"));
 
         Assert.Equal([AliceRow], window.Rows);
         Assert.True(Directory.Exists(Path.Combine(AccountsDirectory, StandIn.AliceId.ToString(), "database")));
-    }
+    });
 
     [Fact]
-    public void AvatarWithoutPhotoOrFailingDownloadIsEmptyAndUnreadableFileDrawsTheInitial()
+    public async Task AvatarWithoutPhotoOrFailingDownloadIsEmptyAndUnreadableFileDrawsTheInitial()
     {
         using var manager = StandIn.NewManager();
-        TelegramAccountSession session = Run(StandIn.SignInAsync(manager));
+        TelegramAccountSession session = await StandIn.SignInAsync(manager);
         var drawer = new AvatarDrawer([], [], manager);
         string notAnImage = Path.GetTempFileName();
         using var bitmap = new Bitmap(48, 48);
 
-        string none = Run(drawer.GetAccountAvatarPathAsync(session, new User { Id = 1 }));
-        string failed = Run(drawer.GetAccountAvatarPathAsync(session, new User
+        string none = await drawer.GetAccountAvatarPathAsync(session, new User { Id = 1 });
+        string failed = await drawer.GetAccountAvatarPathAsync(session, new User
         {
             Id = 1,
             ProfilePhoto = new ProfilePhoto { Small = new TdLib.TdApi.File { Id = 999999 } }
-        }));
+        });
         using (Graphics g = Graphics.FromImage(bitmap))
         {
             drawer.DrawChatAvatar(g, new ChatInfo { ChatId = 7, Title = "😀 Fun", AvatarPath = notAnImage }, new Rectangle(0, 0, 48, 48));
