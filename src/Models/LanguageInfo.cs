@@ -9,7 +9,6 @@ namespace TelegramClient.Models
         public LanguageInfo(string code, string region, string name, string nativeName, string flag)
         {
             Code = code;
-            Region = region;
             Name = name;
             NativeName = nativeName;
             Flag = flag;
@@ -17,8 +16,6 @@ namespace TelegramClient.Models
         }
 
         public string Code { get; }
-
-        public string Region { get; }
 
         public string Name { get; }
 

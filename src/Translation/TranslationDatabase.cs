@@ -11,7 +11,8 @@ namespace TelegramClient.Translation
 {
     /// <summary>
     /// Stored message translations of one account, in translations.json in the account folder.
-    /// Callers create instances freely, so all instances for the same file share one lock.
+    /// Callers create instances freely, so all instances for the same file share one store, read
+    /// once and written on every change.
     /// </summary>
     public sealed class TranslationDatabase
     {
@@ -31,7 +32,7 @@ namespace TelegramClient.Translation
         {
             lock (_store)
             {
-                var records = _store.Read();
+                var records = _store.Records;
                 // The message may already have its final id if the send succeeded before this save.
                 if (_store.MovedIds.TryGetValue((record.ChatId, record.MessageId), out long newMessageId))
                 {
@@ -39,7 +40,7 @@ namespace TelegramClient.Translation
                 }
 
                 records.Add(record);
-                _store.Write(records);
+                _store.Save();
             }
 
             return Task.CompletedTask;
@@ -62,7 +63,7 @@ namespace TelegramClient.Translation
         {
             lock (_store)
             {
-                var records = _store.Read();
+                var records = _store.Records;
                 var marked = records.Where(r => r.ChatId == chatId && r.MessageId == messageId && !r.IsDeleted).ToList();
                 foreach (var record in marked)
                 {
@@ -72,7 +73,7 @@ namespace TelegramClient.Translation
 
                 if (marked.Count > 0)
                 {
-                    _store.Write(records);
+                    _store.Save();
                 }
             }
 
@@ -87,7 +88,7 @@ namespace TelegramClient.Translation
             lock (_store)
             {
                 _store.MovedIds[(chatId, oldMessageId)] = newMessageId;
-                var records = _store.Read();
+                var records = _store.Records;
                 var moved = records.Where(r => r.ChatId == chatId && r.MessageId == oldMessageId).ToList();
                 foreach (var record in moved)
                 {
@@ -96,7 +97,7 @@ namespace TelegramClient.Translation
 
                 if (moved.Count > 0)
                 {
-                    _store.Write(records);
+                    _store.Save();
                 }
             }
 
@@ -107,13 +108,14 @@ namespace TelegramClient.Translation
         {
             lock (_store)
             {
-                return _store.Read().LastOrDefault(r => r.ChatId == chatId && r.MessageId == messageId && r.IsSelf == isSelf);
+                return _store.Records.LastOrDefault(r => r.ChatId == chatId && r.MessageId == messageId && r.IsSelf == isSelf);
             }
         }
 
         private sealed class Store
         {
             private readonly string _path;
+            private List<TranslationRecord>? _records;
 
             public Store(string path)
             {
@@ -123,17 +125,27 @@ namespace TelegramClient.Translation
             /// <summary>Temporary id → final id of sent messages, for a save that comes after the id changed.</summary>
             public Dictionary<(long ChatId, long MessageId), long> MovedIds { get; } = new();
 
-            public List<TranslationRecord> Read()
+            public List<TranslationRecord> Records
             {
-                return File.Exists(_path)
-                    ? JsonSerializer.Deserialize<List<TranslationRecord>>(File.ReadAllText(_path)) ?? new()
-                    : new();
+                get
+                {
+                    // The file is the store; the copy in memory goes when the file has gone with
+                    // its account folder.
+                    if (_records == null || !File.Exists(_path))
+                    {
+                        _records = File.Exists(_path)
+                            ? JsonSerializer.Deserialize<List<TranslationRecord>>(File.ReadAllText(_path)) ?? new()
+                            : new();
+                    }
+
+                    return _records;
+                }
             }
 
-            public void Write(List<TranslationRecord> records)
+            public void Save()
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(_path)!);
-                File.WriteAllText(_path, JsonSerializer.Serialize(records));
+                File.WriteAllText(_path, JsonSerializer.Serialize(_records));
             }
         }
     }

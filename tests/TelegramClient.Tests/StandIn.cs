@@ -18,7 +18,7 @@ internal static class StandIn
         Environment.SetEnvironmentVariable(
             "TDLIB_STANDIN_STATE",
             Path.Combine(Path.GetTempPath(), "telegramclient-tests-" + Guid.NewGuid().ToString("N")));
-        Environment.SetEnvironmentVariable("TDLIB_STANDIN_QR_DELAY", "0");
+        Environment.SetEnvironmentVariable("TDLIB_STANDIN_QR_DELAY", "0.5");
     }
 
     /// <summary>

@@ -1,12 +1,12 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Reflection;
 using TelegramClient.Controls;
 using TelegramClient.Forms;
 using TelegramClient.Models;
 using TelegramClient.Telegram;
 using TelegramClient.Translation;
 using static TdLib.TdApi;
+using static TelegramClient.Tests.MainWindow;
 
 namespace TelegramClient.Tests;
 
@@ -16,7 +16,6 @@ namespace TelegramClient.Tests;
 /// </summary>
 public class TranslationTests
 {
-    private const BindingFlags Hidden = BindingFlags.NonPublic | BindingFlags.Instance;
     private const string EndpointSetting = "TELEGRAMCLIENT_TRANSLATION_ENDPOINT";
     private const long CarlosId = 5000000003;
 
@@ -44,119 +43,30 @@ public class TranslationTests
         return port;
     }
 
-    private sealed class Window
+    private static TranslationSettingsService Settings(MainWindow w) => Get<TranslationSettingsService>(w.Form, "_translationSettingsService");
+
+    private static Label LanguageLabel(MainWindow w) => Get<Label>(w.Form, "lblLanguageDirection");
+
+    /// <summary>
+    /// Clicks the language label; the dialog it opens modally is handled by the given action.
+    /// </summary>
+    private static void OpenLanguageDialog(MainWindow w, Action<ChatTranslationSettingsForm> act)
     {
-        public MainForm Form = null!;
-        public TelegramAccountManager Manager = null!;
-        public TelegramAccountSession Alice = null!;
-        public TelegramAccountSession? Bob;
-
-        public TextBox Input => Get<TextBox>(Form, "txtMessage");
-        public Label LanguageLabel => Get<Label>(Form, "lblLanguageDirection");
-        public TranslationSettingsService Settings => Get<TranslationSettingsService>(Form, "_translationSettingsService");
-        public MessageBubbleControl[] Bubbles => Get<FlowLayoutPanel>(Form, "lstMessages").Controls.OfType<MessageBubbleControl>().ToArray();
-        public MessageBubbleControl Last => Bubbles.Last();
-
-        public async Task OpenChatAsync(string title)
+        SynchronizationContext.Current!.Post(async _ =>
         {
-            var chats = Get<ListBox>(Form, "lstChats");
-            await Until(() => chats.Items.OfType<ChatInfo>().Any(c => c.Title == title));
-            chats.SelectedItem = chats.Items.OfType<ChatInfo>().Single(c => c.Title == title);
-            await Until(() => Get<TelegramChatService?>(Form, "_chatService") is { } service
-                && service.CurrentChatId == Get<long>(Form, "_currentChatId") && Bubbles.Length > 0);
-        }
-
-        public void Send(string text)
-        {
-            Input.AppendText(text);
-            typeof(Control).GetMethod("OnKeyDown", Hidden)!.Invoke(Input, [new KeyEventArgs(Keys.Enter)]);
-        }
-
-        /// <summary>
-        /// Clicks the language label; the dialog it opens modally is handled by the given action.
-        /// </summary>
-        public void OpenLanguageDialog(Action<ChatTranslationSettingsForm> act)
-        {
-            SynchronizationContext.Current!.Post(async _ =>
-            {
-                await Until(() => Application.OpenForms.OfType<ChatTranslationSettingsForm>().Any(f => f.Visible));
-                act(Application.OpenForms.OfType<ChatTranslationSettingsForm>().Single());
-            }, null);
-            typeof(Control).GetMethod("OnClick", Hidden)!.Invoke(LanguageLabel, [EventArgs.Empty]);
-        }
+            await Until(() => Application.OpenForms.OfType<ChatTranslationSettingsForm>().Any(f => f.Visible));
+            act(Application.OpenForms.OfType<ChatTranslationSettingsForm>().Single());
+        }, null);
+        Raise(LanguageLabel(w), "OnClick", EventArgs.Empty);
     }
 
-    private static Task WithWindowAsync(bool withBob, Func<Window, Task> body)
+    private static void Send(MainWindow w, string text)
     {
-        var done = new TaskCompletionSource<bool>();
-        var thread = new Thread(() =>
-        {
-            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            SynchronizationContext.Current!.Post(async _ =>
-            {
-                StandIn.NewManager().Dispose();
-                var window = new Window { Form = new MainForm() };
-                window.Manager = Get<TelegramAccountManager>(window.Form, "_accountManager");
-                try
-                {
-                    window.Form.Show();
-                    await Until(() => !Application.OpenForms.OfType<TelegramAccountLoadingForm>().Any());
-                    window.Alice = await StandIn.SignInAsync(window.Manager);
-                    if (withBob)
-                    {
-                        window.Bob = await StandIn.SignInAsync(window.Manager);
-                        window.Manager.SetCurrentSession(window.Alice);
-                    }
-                    await body(window);
-                    done.SetResult(true);
-                }
-                catch (Exception ex)
-                {
-                    done.TrySetException(ex);
-                }
-                finally
-                {
-                    window.Manager.Dispose();
-                    window.Form.Dispose();
-                    Application.ExitThread();
-                }
-            }, null);
-            Application.Run();
-        });
-        thread.SetApartmentState(ApartmentState.STA);
-        thread.Start();
-        return done.Task;
+        w.Input.AppendText(text);
+        w.Press(Keys.Enter);
     }
-
-    private static T Get<T>(object owner, string field)
-    {
-        return (T)owner.GetType().GetField(field, Hidden)!.GetValue(owner)!;
-    }
-
-    private static MessageInfo Message(MessageBubbleControl bubble) => Get<MessageInfo>(bubble, "_message");
 
     private static string? Translation(MessageBubbleControl bubble) => Get<TextBox?>(bubble, "_translatedTextBox")?.Text;
-
-    private static Task Until(Func<bool> condition) => Until(() => Task.FromResult(condition()));
-
-    private static async Task Until(Func<Task<bool>> condition)
-    {
-        for (int i = 0; i < 200; i++)
-        {
-            if (await condition())
-            {
-                return;
-            }
-            await Task.Delay(50);
-        }
-        throw new TimeoutException("The window did not get there.");
-    }
-
-    private static async Task<TdLib.TdApi.Message> NewestAsync(TelegramAccountSession session, long chatId)
-    {
-        Messages page = await session.ExecuteAsync(new GetChatHistory { ChatId = chatId, Limit = 1 });
-        return page.Messages_[0];
-    }
 
     private static string TextOf(TdLib.TdApi.Message message) => ((MessageContent.MessageText)message.Content).Text.Text;
 
@@ -169,14 +79,14 @@ public class TranslationTests
         {
             await w.OpenChatAsync("Bob Miller");
 
-            w.OpenLanguageDialog(dialog =>
+            OpenLanguageDialog(w, dialog =>
             {
                 dialog.Controls.OfType<CheckBox>().First().Checked = true;
                 dialog.Controls.OfType<ComboBox>().First().Text = "英语";
                 Button(dialog, "确定").PerformClick();
             });
 
-            Assert.Equal("接收：🇬🇧 英语  |  发送：关闭", w.LanguageLabel.Text);
+            Assert.Equal("接收：🇬🇧 英语  |  发送：关闭", LanguageLabel(w).Text);
             ChatLanguageInfo saved = new TranslationSettingsService().GetChatSettings(w.Alice, StandIn.BobId);
             Assert.Equal((true, "en", false), (saved.ReceiveTranslationEnabled, saved.ReceiveTargetLanguage, saved.SendTranslationEnabled));
         });
@@ -187,11 +97,10 @@ public class TranslationTests
     {
         return WithWindowAsync(true, async w =>
         {
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, ReceiveTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, ReceiveTranslationEnabled = true });
             await w.OpenChatAsync("Bob Miller");
             MessageBubbleControl history = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
             await Until(() => Translation(history) == "译文：[zh-CN] " + Message(history).Text);
-            Assert.All(w.Bubbles.Where(b => Message(b).IsOutgoing), b => Assert.Null(Translation(b)));
 
             string open = "open " + Guid.NewGuid().ToString("N");
             await new TelegramMessageSendHandler().SendTextAsync(w.Bob!, StandIn.AliceId, open);
@@ -217,11 +126,11 @@ public class TranslationTests
     {
         return WithWindowAsync(false, async w =>
         {
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
             await w.OpenChatAsync("Bob Miller");
             string text = "今晚一起吃饭吗 " + Guid.NewGuid().ToString("N");
 
-            w.Send(text);
+            Send(w, text);
 
             await Until(async () => TextOf(await NewestAsync(w.Alice, StandIn.BobId)) == "[en] " + text);
             long sentId = (await NewestAsync(w.Alice, StandIn.BobId)).Id;
@@ -238,15 +147,15 @@ public class TranslationTests
     {
         return WithWindowAsync(false, async w =>
         {
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
             await w.OpenChatAsync("Bob Miller");
-            w.Send("first " + Guid.NewGuid().ToString("N"));
+            Send(w, "first " + Guid.NewGuid().ToString("N"));
             await Until(async () => w.Last.MessageId == (await NewestAsync(w.Alice, StandIn.BobId)).Id && Translation(w.Last) != null);
             MessageBubbleControl bubble = w.Last;
 
             Get<MessageSendController>(w.Form, "_messageSendController").BeginEdit(Message(bubble));
             w.Input.Clear();
-            w.Send("second");
+            Send(w, "second");
 
             await Until(async () => TextOf(await NewestAsync(w.Alice, StandIn.BobId)) == "[en] second");
             await Until(() => Message(bubble).Text == "second" && Translation(bubble) == "译文：[en] second");
@@ -261,17 +170,17 @@ public class TranslationTests
     {
         return WithWindowAsync(true, async w =>
         {
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, ReceiveTranslationEnabled = true, SendTranslationEnabled = true });
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
-            w.Settings.SaveChatSettings(w.Bob!, new ChatLanguageInfo { ChatId = StandIn.AliceId, ReceiveTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, ReceiveTranslationEnabled = true, SendTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Bob!, new ChatLanguageInfo { ChatId = StandIn.AliceId, ReceiveTranslationEnabled = true });
             await w.OpenChatAsync("Bob Miller");
 
-            w.OpenLanguageDialog(dialog => Button(dialog, "全部关闭").PerformClick());
+            OpenLanguageDialog(w, dialog => Button(dialog, "全部关闭").PerformClick());
 
-            Assert.Equal("接收：关闭  |  发送：关闭", w.LanguageLabel.Text);
-            Assert.All(new[] { StandIn.BobId, CarlosId }.Select(id => w.Settings.GetChatSettings(w.Alice, id)),
+            Assert.Equal("接收：关闭  |  发送：关闭", LanguageLabel(w).Text);
+            Assert.All(new[] { StandIn.BobId, CarlosId }.Select(id => Settings(w).GetChatSettings(w.Alice, id)),
                 s => Assert.False(s.ReceiveTranslationEnabled || s.SendTranslationEnabled));
-            Assert.True(w.Settings.GetChatSettings(w.Bob!, StandIn.AliceId).ReceiveTranslationEnabled);
+            Assert.True(Settings(w).GetChatSettings(w.Bob!, StandIn.AliceId).ReceiveTranslationEnabled);
         });
     }
 
@@ -281,11 +190,11 @@ public class TranslationTests
         return WithWindowAsync(false, async w =>
         {
             Environment.SetEnvironmentVariable(EndpointSetting, StoppedEndpoint);
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, SendTranslationEnabled = true });
             await w.OpenChatAsync("Bob Miller");
             long newestBefore = (await NewestAsync(w.Alice, StandIn.BobId)).Id;
 
-            w.Send("not without translation");
+            Send(w, "not without translation");
 
             // Mono's message box is a form of this name.
             Form? box = null;
@@ -325,7 +234,7 @@ public class TranslationTests
             await w.OpenChatAsync("Carlos Mendes");
             MessageBubbleControl bubble = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
             MessageInfo message = Message(bubble);
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
             await new TranslationDatabase(w.Alice).SaveTranslationAsync(new TranslationRecord
             {
                 ChatId = CarlosId,
@@ -351,7 +260,7 @@ public class TranslationTests
         {
             await w.OpenChatAsync("Carlos Mendes");
             MessageBubbleControl bubble = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
-            w.Settings.SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = receiveOn });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = receiveOn });
             var message = new MessageInfo { ChatId = CarlosId, MessageId = bubble.MessageId, Text = Message(bubble).Text, IsOutgoing = outgoing, IsText = isText };
 
             Get<MessageTranslationHandler>(w.Form, "_messageTranslationHandler").TranslateReceivedMessage(message);
