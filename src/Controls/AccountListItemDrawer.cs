@@ -162,7 +162,7 @@ namespace TelegramClient.Controls
             g.SmoothingMode = SmoothingMode.AntiAlias;
 
             using var badgeBrush = new SolidBrush(Color.FromArgb(90, 150, 220));
-            using var badgePath = CreateRoundedRectanglePath(badgeRect, badgeHeight / 2);
+            using var badgePath = ChatListItemDrawer.CreateRoundedRectanglePath(badgeRect, badgeHeight / 2);
             g.FillPath(badgeBrush, badgePath);
 
             g.SmoothingMode = oldMode;
@@ -175,27 +175,6 @@ namespace TelegramClient.Controls
             };
 
             g.DrawString(unreadText, unreadFont, textBrush, badgeRect, sf);
-        }
-
-        private static GraphicsPath CreateRoundedRectanglePath(Rectangle rect, int radius)
-        {
-            var path = new GraphicsPath();
-            var diameter = radius * 2;
-            var arc = new Rectangle(rect.X, rect.Y, diameter, diameter);
-
-            path.AddArc(arc, 180, 90);
-
-            arc.X = rect.Right - diameter;
-            path.AddArc(arc, 270, 90);
-
-            arc.Y = rect.Bottom - diameter;
-            path.AddArc(arc, 0, 90);
-
-            arc.X = rect.X;
-            path.AddArc(arc, 90, 90);
-
-            path.CloseFigure();
-            return path;
         }
     }
 }

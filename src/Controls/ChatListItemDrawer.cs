@@ -134,7 +134,7 @@ namespace TelegramClient.Controls
             g.DrawLine(separatorPen, textLeft, bounds.Bottom - 1, bounds.Right - 8, bounds.Bottom - 1);
         }
 
-        private GraphicsPath CreateRoundedRectanglePath(Rectangle rect, int radius)
+        internal static GraphicsPath CreateRoundedRectanglePath(Rectangle rect, int radius)
         {
             var path = new GraphicsPath();
             var diameter = radius * 2;
