@@ -131,6 +131,7 @@ namespace TelegramClient.Controls
                 // A separate Ctrl+C handler lets a selection in the translation be copied on its
                 // own, independent of the original text box.
                 _translatedTextBox.KeyDown += TranslatedTextBox_KeyDown;
+                _translatedTextBox.HandleCreated += TextBox_HandleCreated;
                 _bubblePanel.Controls.Add(_translatedTextBox);
                 
                 // The context menu is spread to child controls only once, at creation time. A
@@ -1117,6 +1118,7 @@ namespace TelegramClient.Controls
                 Padding = new Padding(0)
             };
             _textBox.KeyDown += TextBox_KeyDown;
+            _textBox.HandleCreated += TextBox_HandleCreated;
             _bubblePanel.Controls.Add(_textBox);
 
             _labelTime = new Label
@@ -1722,6 +1724,17 @@ namespace TelegramClient.Controls
                 return;
 
             ImageClicked?.Invoke(_message.MediaFilePath);
+        }
+
+        /// <summary>
+        /// The layout sizes the text boxes before they have a handle, and Mono's TextBox keeps
+        /// wrapping at the width it was made with until it is re-wrapped with a handle, which
+        /// setting Multiline does. On Windows the box is made at its current width and this
+        /// changes nothing.
+        /// </summary>
+        private void TextBox_HandleCreated(object? sender, EventArgs e)
+        {
+            ((TextBox)sender!).Multiline = true;
         }
 
         /// <summary>

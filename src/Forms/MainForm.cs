@@ -980,7 +980,9 @@ public partial class MainForm : Form
     {
         System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
         {
-            FileName = "https://renretix.example",
+            // As documents are opened: Mono's shell execute refuses a URL instead of handing it on.
+            FileName = "explorer.exe",
+            Arguments = "https://renretix.example",
             UseShellExecute = true
         });
     }

@@ -566,7 +566,8 @@ public sealed class StartupForm : Form
             MessageBoxIcon.Question,
             MessageBoxDefaultButton.Button2);
 
-        if (result != DialogResult.Yes)
+        // The download may have finished and handed over to the updater while the prompt was open.
+        if (result != DialogResult.Yes && !_startingUpdater)
         {
             e.Cancel = true;
         }

@@ -80,6 +80,21 @@ public class MessagesTests
     }
 
     [Fact]
+    public Task LongTextWrapsAtTheBubblesWidthInABoxTallEnoughForAllItsLines()
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            await w.OpenChatAsync("Carlos Mendes");
+
+            MessageBubbleControl bubble = await w.SendAsync(string.Concat(Enumerable.Repeat("a long line of words to wrap ", 12)) + Guid.NewGuid().ToString("N"));
+
+            TextBox text = Get<TextBox>(bubble, "_textBox");
+            Point last = text.GetPositionFromCharIndex(text.TextLength - 1);
+            Assert.InRange(last.Y, 2 * text.Font.Height, text.Height - text.Font.Height);
+        });
+    }
+
+    [Fact]
     public Task ReplyToAJustSentMessageShowsTheReplyBarThenTheReplysHeader()
     {
         return WithWindowAsync(false, async w =>
