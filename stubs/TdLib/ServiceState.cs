@@ -251,6 +251,11 @@ namespace TdLib
         public string Emoji { get; set; }
         // Users who deleted the message only for themselves.
         public List<long> HiddenFor { get; set; } = new List<long>();
+
+        public StoredMessage Copy()
+        {
+            return (StoredMessage)MemberwiseClone();
+        }
     }
 
     internal class StoredEntity

@@ -1,7 +1,8 @@
 // Stand-in for the Telegram service behind TDLib: one per process, shared by every TdClient in it (each
 // client is one device). It signs devices in by QR code, with the phone's confirmation stood in for after
 // TDLIB_STANDIN_QR_DELAY seconds, answers the TdApi functions on its ServiceState and pushes to each
-// device the updates TDLib would push. File downloads are in TelegramService.Files.cs.
+// device the updates TDLib would push; what one device does reaches the other members' devices
+// TDLIB_STANDIN_DELIVERY_DELAY seconds later. File downloads are in TelegramService.Files.cs.
 #nullable disable
 
 using System.Globalization;
@@ -22,6 +23,9 @@ namespace TdLib
         private readonly string _dataDirectory;
         private readonly string _stateDirectory;
         private readonly double _qrDelaySeconds;
+        private readonly double _deliveryDelaySeconds;
+        // Changes not yet delivered to the other members' devices, oldest first.
+        private readonly List<HeldChange> _held = new List<HeldChange>();
         private readonly ServiceState _state;
 
         public static TelegramService Instance => _instance.Value;
@@ -35,6 +39,8 @@ namespace TdLib
                 : stateDirectory;
             _qrDelaySeconds = double.TryParse(Environment.GetEnvironmentVariable("TDLIB_STANDIN_QR_DELAY"),
                 NumberStyles.Float, CultureInfo.InvariantCulture, out var delay) ? delay : 3;
+            _deliveryDelaySeconds = double.TryParse(Environment.GetEnvironmentVariable("TDLIB_STANDIN_DELIVERY_DELAY"),
+                NumberStyles.Float, CultureInfo.InvariantCulture, out delay) ? delay : 0;
             _state = ServiceState.Load(_stateDirectory, _dataDirectory);
         }
 
@@ -48,6 +54,18 @@ namespace TdLib
             public long UserId;
             public string QrToken;
             public readonly Dictionary<int, Download> Downloads = new Dictionary<int, Download>();
+        }
+
+        // What one user's device did to a chat's messages. Until it is delivered, the other members see
+        // the messages it touched as they were before.
+        private class HeldChange
+        {
+            public long ActorId;
+            public long ChatId;
+            public long[] MessageIds;
+            public StoredMessage[] Before;
+            // The update for one device, or null when it has none.
+            public Func<Device, Update> Compose;
         }
 
         public void Connect(TdClient client)
@@ -162,6 +180,55 @@ namespace TdLib
         private void Push(Device device, Update update)
         {
             device.Client.Send(update);
+        }
+
+        // The actor's own devices (but the one left out) get the change at once, the other members' devices
+        // after the delivery delay.
+        private void Deliver(HeldChange change, Device except = null)
+        {
+            foreach (var device in _devices.Values.Where(d => d != except && IsReady(d) && d.UserId == change.ActorId).ToList())
+            {
+                var update = change.Compose(device);
+                if (update != null)
+                {
+                    Push(device, update);
+                }
+            }
+            if (_deliveryDelaySeconds <= 0)
+            {
+                PushToOthers(change);
+                return;
+            }
+            _held.Add(change);
+            _ = DeliverLaterAsync(change);
+        }
+
+        private async Task DeliverLaterAsync(HeldChange change)
+        {
+            await Task.Delay(TimeSpan.FromSeconds(_deliveryDelaySeconds));
+            lock (_lock)
+            {
+                // The changes held before this one are due too, and go first.
+                var count = _held.IndexOf(change) + 1;
+                foreach (var due in _held.Take(count).ToList())
+                {
+                    _held.Remove(due);
+                    PushToOthers(due);
+                }
+            }
+        }
+
+        private void PushToOthers(HeldChange change)
+        {
+            var chat = _state.Chats.First(c => c.Id == change.ChatId);
+            foreach (var device in _devices.Values.Where(d => IsReady(d) && d.UserId != change.ActorId && chat.Members.Contains(d.UserId)).ToList())
+            {
+                var update = change.Compose(device);
+                if (update != null)
+                {
+                    Push(device, update);
+                }
+            }
         }
 
         private void SetState(Device device, AuthorizationState state)
@@ -334,7 +401,13 @@ namespace TdLib
 
         private IEnumerable<StoredMessage> VisibleMessages(StoredChat chat, long userId)
         {
-            return _state.Messages.Where(m => m.ChatId == chat.Id && !m.HiddenFor.Contains(userId));
+            var messages = _state.Messages.Where(m => m.ChatId == chat.Id);
+            // Changes not yet delivered to this user are undone, newest first.
+            foreach (var change in _held.Where(c => c.ChatId == chat.Id && c.ActorId != userId).Reverse())
+            {
+                messages = messages.Where(m => !change.MessageIds.Contains(m.Id)).Concat(change.Before).OrderBy(m => m.Id).ToList();
+            }
+            return messages.Where(m => !m.HiddenFor.Contains(userId));
         }
 
         private StoredMessage FindMessage(StoredChat chat, long messageId, long userId)
@@ -559,11 +632,15 @@ namespace TdLib
                 {
                     Push(sender, new Update.UpdateMessageSendSucceeded { Message = ComposeMessage(sender, message), OldMessageId = temporaryId });
                 }
-                var chat = _state.Chats.First(c => c.Id == message.ChatId);
-                foreach (var device in _devices.Values.Where(d => d != sender && IsReady(d) && chat.Members.Contains(d.UserId)))
+                var sent = message.Copy();
+                Deliver(new HeldChange
                 {
-                    Push(device, new Update.UpdateNewMessage { Message = ComposeMessage(device, message) });
-                }
+                    ActorId = message.SenderId,
+                    ChatId = message.ChatId,
+                    MessageIds = new[] { message.Id },
+                    Before = new StoredMessage[0],
+                    Compose = d => new Update.UpdateNewMessage { Message = ComposeMessage(d, sent) }
+                }, sender);
             }
         }
 
@@ -579,18 +656,24 @@ namespace TdLib
             {
                 throw Error(400, "Invalid message content");
             }
+            var before = message.Copy();
             SetText(message, text.Text);
             message.EditDate = Now();
             _state.Save();
-            foreach (var member in _devices.Values.Where(d => IsReady(d) && chat.Members.Contains(d.UserId) && !message.HiddenFor.Contains(d.UserId)))
+            var edited = message.Copy();
+            Deliver(new HeldChange
             {
-                Push(member, new Update.UpdateMessageContent
+                ActorId = device.UserId,
+                ChatId = chat.Id,
+                MessageIds = new[] { message.Id },
+                Before = new[] { before },
+                Compose = d => message.HiddenFor.Contains(d.UserId) ? null : new Update.UpdateMessageContent
                 {
-                    ChatId = ViewerChatId(chat, member.UserId),
+                    ChatId = ViewerChatId(chat, d.UserId),
                     MessageId = message.Id,
-                    NewContent = ComposeContent(member, message)
-                });
-            }
+                    NewContent = ComposeContent(d, edited)
+                }
+            });
             return ComposeMessage(device, message);
         }
 
@@ -600,13 +683,12 @@ namespace TdLib
             var userId = device.UserId;
             var chat = ResolveChat(userId, delete.ChatId);
             var messages = (delete.MessageIds ?? new long[0]).Select(id => FindMessage(chat, id, userId)).Where(m => m != null).ToList();
-            var concerned = _devices.Values.Where(d => IsReady(d) && (delete.Revoke ? chat.Members.Contains(d.UserId) : d.UserId == userId)).ToList();
-            var seenBy = concerned.ToDictionary(d => d, d => messages.Where(m => !m.HiddenFor.Contains(d.UserId)).Select(m => m.Id).ToArray());
             foreach (var message in messages)
             {
                 if (delete.Revoke)
                 {
-                    _state.Messages.Remove(message);
+                    // By id: what the caller sees may be a copy held back from it.
+                    _state.Messages.RemoveAll(m => m.Id == message.Id);
                 }
                 else
                 {
@@ -614,15 +696,25 @@ namespace TdLib
                 }
             }
             _state.Save();
-            foreach (var member in concerned.Where(d => seenBy[d].Length > 0))
+            // The caller saw them all; the other members, only with Revoke and those they hadn't hidden.
+            var removed = delete.Revoke ? messages.ToArray() : new StoredMessage[0];
+            Deliver(new HeldChange
             {
-                Push(member, new Update.UpdateDeleteMessages
+                ActorId = userId,
+                ChatId = chat.Id,
+                MessageIds = removed.Select(m => m.Id).ToArray(),
+                Before = removed,
+                Compose = d =>
                 {
-                    ChatId = ViewerChatId(chat, member.UserId),
-                    MessageIds = seenBy[member],
-                    IsPermanent = true
-                });
-            }
+                    var seen = (d.UserId == userId ? messages : removed.Where(m => !m.HiddenFor.Contains(d.UserId))).Select(m => m.Id).ToArray();
+                    return seen.Length == 0 ? null : new Update.UpdateDeleteMessages
+                    {
+                        ChatId = ViewerChatId(chat, d.UserId),
+                        MessageIds = seen,
+                        IsPermanent = true
+                    };
+                }
+            });
             return new Ok();
         }
     }
