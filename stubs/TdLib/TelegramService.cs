@@ -186,14 +186,7 @@ namespace TdLib
         // after the delivery delay.
         private void Deliver(HeldChange change, Device except = null)
         {
-            foreach (var device in _devices.Values.Where(d => d != except && IsReady(d) && d.UserId == change.ActorId).ToList())
-            {
-                var update = change.Compose(device);
-                if (update != null)
-                {
-                    Push(device, update);
-                }
-            }
+            PushChange(change, d => d != except && d.UserId == change.ActorId);
             if (_deliveryDelaySeconds <= 0)
             {
                 PushToOthers(change);
@@ -210,18 +203,21 @@ namespace TdLib
             {
                 // The changes held before this one are due too, and go first.
                 var count = _held.IndexOf(change) + 1;
-                foreach (var due in _held.Take(count).ToList())
-                {
-                    _held.Remove(due);
-                    PushToOthers(due);
-                }
+                var due = _held.GetRange(0, count);
+                _held.RemoveRange(0, count);
+                due.ForEach(PushToOthers);
             }
         }
 
         private void PushToOthers(HeldChange change)
         {
             var chat = _state.Chats.First(c => c.Id == change.ChatId);
-            foreach (var device in _devices.Values.Where(d => IsReady(d) && d.UserId != change.ActorId && chat.Members.Contains(d.UserId)).ToList())
+            PushChange(change, d => d.UserId != change.ActorId && chat.Members.Contains(d.UserId));
+        }
+
+        private void PushChange(HeldChange change, Func<Device, bool> toDevice)
+        {
+            foreach (var device in _devices.Values.Where(d => IsReady(d) && toDevice(d)))
             {
                 var update = change.Compose(device);
                 if (update != null)
