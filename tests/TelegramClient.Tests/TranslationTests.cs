@@ -194,13 +194,22 @@ public class TranslationTests
             await w.OpenChatAsync("Bob Miller");
             long newestBefore = (await NewestAsync(w.Alice, StandIn.BobId)).Id;
 
+            // Answered by a watch started before the send: a failure that comes at once opens the box
+            // inside Send, whose modal loop then runs the watch. Mono's message box is a form of this name.
+            string? shown = null;
+            Task answered = Until(() =>
+            {
+                Form? box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+                if (box == null)
+                {
+                    return false;
+                }
+                shown = (string)box.GetType().GetField("msgbox_text", Hidden)!.GetValue(box)!;
+                box.DialogResult = DialogResult.OK;
+                return true;
+            });
             Send(w, "not without translation");
-
-            // Mono's message box is a form of this name.
-            Form? box = null;
-            await Until(() => (box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible)) != null);
-            string shown = (string)box!.GetType().GetField("msgbox_text", Hidden)!.GetValue(box)!;
-            box.DialogResult = DialogResult.OK;
+            await answered;
 
             Assert.StartsWith("发送消息失败：", shown);
             Assert.Contains("无法连接翻译服务 " + StoppedEndpoint, shown);
