@@ -566,8 +566,10 @@ public sealed class StartupForm : Form
             MessageBoxIcon.Question,
             MessageBoxDefaultButton.Button2);
 
-        // The download may have finished and handed over to the updater while the prompt was open.
-        if (result != DialogResult.Yes && !_startingUpdater)
+        // Whatever ended the download while the prompt was open (the updater hand-off, a refused or
+        // failed package) has already decided what the window does next, and its own Close() was
+        // dropped under the prompt; so only a download still running keeps the window.
+        if (result != DialogResult.Yes && _downloading)
         {
             e.Cancel = true;
         }
