@@ -18,5 +18,7 @@ export TELEGRAMCLIENT_UPDATE_URL="http://127.0.0.1:$port/update/update.json"
 # explorer.exe (document folders) resolves to the stand-in in stubs/bin
 export PATH="$PWD/stubs/bin:$PATH"
 export MONO_IOMAP=all
+# the Windows fonts the forms name resolve to the CJK font installed here (stubs/fonts.conf)
+export FONTCONFIG_FILE="$PWD/stubs/fonts.conf"
 
 mono src/bin/Debug/net48/TelegramClient.exe
