@@ -150,6 +150,13 @@ namespace TelegramClient.Controls
                 break;
             }
 
+            // The signed-out account's avatar leaves the cache with its row, and its image is freed.
+            if (_accountAvatarCache.TryGetValue(userId, out Image avatar))
+            {
+                _accountAvatarCache.Remove(userId);
+                avatar.Dispose();
+            }
+
             // An empty list gets the placeholder row back, and selects it so the selection is
             // never left empty.
             if (_accountList.Items.Count == 0)

@@ -121,7 +121,7 @@ namespace TelegramClient.Controls
                 g.FillPath(badgeBrush, badgePath);
 
                 using var textBrush = new SolidBrush(Color.White);
-                var sf = new StringFormat
+                using var sf = new StringFormat
                 {
                     Alignment = StringAlignment.Center,
                     LineAlignment = StringAlignment.Center

@@ -19,9 +19,13 @@ namespace TelegramClient.Controls
         private readonly OutgoingMessageTranslationRestoreHandler _outgoingTranslationRestoreHandler;
 
         private bool _loadingChatMessages;
+        private TelegramAccountSession? _loadingChatSession;
         private bool _loadingOlderMessages;
 
-        public bool IsLoadingChatMessages => _loadingChatMessages;
+        // A load left running by an account that is no longer current does not count: it stops at
+        // its own session check, and a chat picked in the new account loads meanwhile.
+        public bool IsLoadingChatMessages =>
+            _loadingChatMessages && ReferenceEquals(_loadingChatSession, _accountManager.CurrentSession);
         public bool IsLoadingOlderMessages => _loadingOlderMessages;
 
         public ChatMessageLoader(
@@ -53,14 +57,14 @@ namespace TelegramClient.Controls
             if (getCurrentChatId == null)
                 throw new ArgumentNullException(nameof(getCurrentChatId));
 
-            if (_loadingChatMessages)
+            if (IsLoadingChatMessages)
                 return;
 
             _loadingChatMessages = true;
+            var session = _loadingChatSession = _accountManager.CurrentSession;
 
             try
             {
-                var session = _accountManager.CurrentSession;
                 if (session == null)
                     return;
 
@@ -128,19 +132,31 @@ namespace TelegramClient.Controls
                     }
                 }
             }
-            catch
+            catch (Exception ex)
             {
+                // A failure for the chat still open is shown, and its list no longer holds the
+                // previous chat's messages under this chat's name.
+                if (getCurrentChatId() == chatId && ReferenceEquals(session, _accountManager.CurrentSession))
+                {
+                    _messageListController.Clear();
+                    MessageBox.Show(_owner, "读取 Telegram 消息失败：" + Environment.NewLine + ex.Message, "Telegram",
+                        MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
             finally
             {
-                _loadingChatMessages = false;
+                if (ReferenceEquals(_loadingChatSession, session))
+                    _loadingChatMessages = false;
             }
         }
 
-        public async Task LoadOlderMessagesAsync(TelegramChatService chatService)
+        public async Task LoadOlderMessagesAsync(TelegramChatService chatService, Func<long> getCurrentChatId)
         {
             if (chatService == null)
                 throw new ArgumentNullException(nameof(chatService));
+
+            if (getCurrentChatId == null)
+                throw new ArgumentNullException(nameof(getCurrentChatId));
 
             if (_loadingOlderMessages)
                 return;
@@ -163,6 +179,10 @@ namespace TelegramClient.Controls
                     return;
 
                 if (!ReferenceEquals(session, _accountManager.CurrentSession))
+                    return;
+
+                // Another chat opened during the load: its list must not get this chat's messages.
+                if (getCurrentChatId() != chatService.CurrentChatId)
                     return;
 
                 _messageListController.SuspendLayout();

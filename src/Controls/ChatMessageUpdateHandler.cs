@@ -222,6 +222,10 @@ namespace TelegramClient.Controls
                     return;
                 }
 
+                // A message the account sent itself, from another device, is not unread.
+                if (message.IsOutgoing)
+                    return;
+
                 if (!isCurrentAccount)
                 {
                     _accountUnreadManager.Increment(sourceUserId);

@@ -68,8 +68,8 @@ namespace TelegramClient.Controls
             }
 
             var chatId = chat.ChatId;
-            // Ignores the request while another load is running, so two loads never write into the
-            // message list at once.
+            // Ignores the request while another load is running for this account, so two loads never
+            // write into the message list at once.
             if (_chatMessageLoader.IsLoadingChatMessages)
             {
                 return null;

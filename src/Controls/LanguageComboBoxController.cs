@@ -390,9 +390,9 @@ public sealed class LanguageComboBoxController : IDisposable
 
         try
         {
-            // The returned text is trimmed, so callers compare and measure lengths against the
-            // trimmed value.
-            return _comboBox.Text?.Trim() ?? string.Empty;
+            // The text is returned as typed, so writing it back keeps a space just typed between
+            // words; the lookups trim it themselves.
+            return _comboBox.Text ?? string.Empty;
         }
         catch
         {
@@ -471,7 +471,7 @@ public sealed class LanguageComboBoxController : IDisposable
 
     private void SafeMoveCaretToEnd()
     {
-        // The length comes from trimmed text, so with trailing spaces the caret lands before them.
+        // The length is the text's as typed, so the caret lands after any trailing spaces too.
         string text = SafeGetText();
 
         SafeSetSelection(text.Length, 0);

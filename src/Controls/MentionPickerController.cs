@@ -652,8 +652,8 @@ public sealed class MentionPickerController : IDisposable
         int replaceStart = _mentionStart;
         int replaceEnd = selection;
 
-        // Mentions overlapping the replaced range are dropped. Mentions after it keep their old
-        // offsets, because the _inserting flag turns off the diff update.
+        // Mentions overlapping the replaced range are dropped. Mentions after it move by the change
+        // in length here, because the _inserting flag turns off the diff update.
         _selectedMentions.RemoveAll(mention =>
         {
             int start = mention.Offset;
@@ -661,6 +661,14 @@ public sealed class MentionPickerController : IDisposable
 
             return start < replaceEnd && end > replaceStart;
         });
+
+        foreach (var mention in _selectedMentions)
+        {
+            if (mention.Offset >= replaceEnd)
+            {
+                mention.Offset += mentionText.Length + 1 - (replaceEnd - replaceStart);
+            }
+        }
 
         _selectedMentions.Add(new MentionInfo
         {

@@ -101,6 +101,7 @@ namespace TelegramClient.Controls
                 {
                     _bubblePanel.Controls.Remove(_translatedTextBox);
                     _translatedTextBox.Dispose();
+                    _translatedTextBox.Font.Dispose();
                     _translatedTextBox = null;
                     LayoutMessage();
                     Invalidate();
@@ -1769,6 +1770,8 @@ namespace TelegramClient.Controls
                 if (_translatedTextBox != null)
                 {
                     _translatedTextBox.KeyDown -= TranslatedTextBox_KeyDown;
+                    // A control does not dispose the font it was given.
+                    _translatedTextBox.Font.Dispose();
                 }
 
                 if (_replyPanel != null)
@@ -1854,6 +1857,19 @@ namespace TelegramClient.Controls
             public RoundedPanel()
             {
                 DoubleBuffered = true;
+            }
+
+            /// <summary>
+            /// The corners outside the rounded path show the first opaque colour behind the bubble,
+            /// not BackColor, which the default background painting would fill them with.
+            /// </summary>
+            protected override void OnPaintBackground(PaintEventArgs e)
+            {
+                Control? behind = Parent;
+                while (behind != null && behind.BackColor.A < 255)
+                    behind = behind.Parent;
+
+                e.Graphics.Clear(behind?.BackColor ?? SystemColors.Control);
             }
 
             /// <summary>

@@ -213,7 +213,16 @@ public sealed class MessageListController
             return;
         }
 
+        var controls = new Control[_messageList.Controls.Count];
+        _messageList.Controls.CopyTo(controls, 0);
         _messageList.Controls.Clear();
+
+        // Cleared bubbles are never shown again, so they are disposed, as RemoveMessageControl
+        // disposes its one; their handles, fonts and images do not pile up.
+        foreach (Control control in controls)
+        {
+            control.Dispose();
+        }
     }
 
     public void InsertOlderMessages(IReadOnlyList<MessageInfo> messages)

@@ -68,7 +68,7 @@ public sealed class MessageReplyNavigationHandler
                 break;
             }
             int beforeCount = _messageListController.MessageCount;
-            await _chatMessageLoader.LoadOlderMessagesAsync(chatService);
+            await _chatMessageLoader.LoadOlderMessagesAsync(chatService, getCurrentChatId);
             if (getCurrentChatId() != chatId)
             {
                 return;

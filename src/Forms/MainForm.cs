@@ -698,7 +698,7 @@ public partial class MainForm : Form
             return;
         }
 
-        await _chatMessageLoader.LoadOlderMessagesAsync(_chatService);
+        await _chatMessageLoader.LoadOlderMessagesAsync(_chatService, () => _currentChatId);
     }
 
     private void OnMessageReplyRequested(MessageInfo message)

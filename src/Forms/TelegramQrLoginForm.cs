@@ -213,6 +213,10 @@ public class TelegramQrLoginForm : Form
         if (_networkTimeoutShown)
             return;
 
+        // A ready connection is not slow, however long the user takes to scan or type.
+        if (_authorizationManager.CurrentConnectionState is TdApi.ConnectionState.ConnectionStateReady)
+            return;
+
         // Example: with the 1000 ms tick, the slow-connection notice appears on the first tick at
         // or after 15 seconds and is shown only once.
         if ((DateTime.Now - _connectingStartTime).TotalSeconds >= 15)
@@ -368,8 +372,8 @@ public class TelegramQrLoginForm : Form
 
     private async Task SubmitPasswordAsync()
     {
-        // The password is trimmed, so leading or trailing spaces are never sent.
-        var password = _textPassword.Text.Trim();
+        // The password is sent as typed, since spaces at either end may be part of it.
+        var password = _textPassword.Text;
 
         if (string.IsNullOrWhiteSpace(password))
         {

@@ -47,7 +47,7 @@ public class AuthorizationManager : IDisposable
     }
 
     /// <summary>
-    /// Runs on a thread-pool task per update, so handlers may run concurrently and events are
+    /// Runs on a thread-pool task, called for the updates in the order they came, so events are
     /// raised off the UI thread.
     /// </summary>
     private async Task OnUpdateReceived(Update update)

@@ -10,6 +10,7 @@ public class TdClientWrapper : IDisposable
 {
     private readonly TdClient _client;
     private bool _disposed;
+    private Task _dispatching = Task.CompletedTask;
     public TdClient Client => _client;
     public TdClientWrapper()
     {
@@ -23,9 +24,9 @@ public class TdClientWrapper : IDisposable
         {
             return;
         }
-        // Each update is dispatched on its own task so slow handlers do not block TDLib's receive
-        // loop; ordering between updates is therefore not kept.
-        _ = Task.Run(async () =>
+        // Each update is dispatched on a task chained to the previous one's, so slow handlers do not
+        // block TDLib's receive loop and still get the updates in the order they came.
+        _dispatching = _dispatching.ContinueWith(async _ =>
         {
             try
             {
@@ -38,7 +39,7 @@ public class TdClientWrapper : IDisposable
             catch (Exception ex)
             {
             }
-        });
+        }, TaskScheduler.Default).Unwrap();
     }
     public async Task<T> ExecuteAsync<T>(Function<T> function) where T : TdApi.Object
     {

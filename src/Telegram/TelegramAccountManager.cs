@@ -311,6 +311,13 @@ public class TelegramAccountManager : IDisposable
 
                 var user = await session.WaitForAuthorizedUserAsync(30000);
 
+                // The manager was disposed during the wait, so nothing else will dispose this session.
+                if (_disposed)
+                {
+                    session.Dispose();
+                    return;
+                }
+
                 // A session that no longer authorizes is removed from disk so it is not retried at
                 // next start.
                 if (user == null)

@@ -57,6 +57,8 @@ namespace TelegramClient.Telegram
 
             try
             {
+                var chatId = CurrentChatId;
+
                 var oldestMessage =
                     _currentMessages[0];
 
@@ -69,6 +71,10 @@ namespace TelegramClient.Telegram
                             CurrentChatId,
                             oldestMessageId,
                             messageLimit);
+
+                // Another chat was loaded meanwhile; these older messages are not its history.
+                if (CurrentChatId != chatId)
+                    return Array.Empty<MessageInfo>();
 
                 if (olderMessages.Count == 0)
                 {
@@ -118,7 +124,7 @@ namespace TelegramClient.Telegram
 
         /// <summary>
         /// Replaces the current chat and its messages; a zero chat id leaves the previous state
-        /// untouched. HasMoreHistory is not reset here, so a finished earlier chat keeps it false.
+        /// untouched. The new chat's older history is pageable again, whatever the earlier chat's was.
         /// </summary>
         public async Task<IReadOnlyList<MessageInfo>>
             LoadChatAsync(
@@ -129,6 +135,7 @@ namespace TelegramClient.Telegram
                 return Array.Empty<MessageInfo>();
 
             CurrentChatId = chatId;
+            HasMoreHistory = true;
 
             _currentMessages.Clear();
 
@@ -138,6 +145,11 @@ namespace TelegramClient.Telegram
                         chatId,
                         messageLimit);
 
+            // A later call took over the list while this one waited: only its chat's messages stay.
+            if (CurrentChatId != chatId)
+                return Array.Empty<MessageInfo>();
+
+            _currentMessages.Clear();
             _currentMessages.AddRange(messages);
 
             return CurrentMessages;

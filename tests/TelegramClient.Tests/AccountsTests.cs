@@ -60,8 +60,7 @@ public class AccountsTests
         }
 
         /// <summary>
-        /// Signs Bob in without the QR window: with the stand-in's instant scan, his password state can
-        /// overtake the QR code's state on TDLib's update tasks and leave the window showing the code.
+        /// Signs Bob in without the QR window, into whose password box the tests do not type.
         /// </summary>
         public async Task SignInBobAsync()
         {
@@ -154,6 +153,31 @@ public class AccountsTests
         Assert.True(Get<Dictionary<long, Image>>(window.Form, "_accountAvatarCache").ContainsKey(StandIn.AliceId));
         Assert.Contains(window.Chats.Items.Cast<ChatInfo>(), c => c.Title == "Bob Miller");
     });
+
+    [Fact]
+    public async Task UpdatesReachTheHandlersInTheOrderTdLibSentThem()
+    {
+        StandIn.NewManager().Dispose();
+        using var client = new TdClientWrapper();
+        var seen = new List<string>();
+        client.UpdateReceived += update =>
+        {
+            // The first update's handler is slow; the next one still comes after it.
+            if (update is TdLib.TdApi.Update.UpdateAuthorizationState)
+            {
+                Thread.Sleep(300);
+            }
+            lock (seen)
+            {
+                seen.Add(update.GetType().Name);
+            }
+            return Task.CompletedTask;
+        };
+
+        await Until(() => seen.Count == 2);
+
+        Assert.Equal(["UpdateAuthorizationState", "UpdateConnectionState"], seen);
+    }
 
     [Fact]
     public Task AccountSignedInAlreadyIsRefusedAndItsTemporarySessionRemoved() => OnUiThreadAsync(async () =>

@@ -53,6 +53,58 @@ public class MessagesTests
             long[] ids = w.Bubbles.Select(b => b.MessageId).ToArray();
             Assert.True(ids.Length > 50 && ids.Zip(ids.Skip(1), (older, newer) => older < newer).All(x => x));
             Assert.Equal("Hi Alice, are you free this weekend?", Message(w.Bubbles[0]).Text);
+
+            // Another chat's bubbles take their place, and theirs are freed.
+            MessageBubbleControl[] left = w.Bubbles;
+            await w.OpenChatAsync("Carlos Mendes");
+            Assert.All(left, b => Assert.True(b.IsDisposed));
+        });
+    }
+
+    [Fact]
+    public Task OlderMessagesStillLoadingWhenAnotherChatOpensStayOutOfIt()
+    {
+        return WithWindowAsync(false, async w =>
+        {
+            await w.OpenChatAsync("Bob Miller");
+            var loader = Get<ChatMessageLoader>(w.Form, "_chatMessageLoader");
+            w.List.AutoScrollPosition = Point.Empty;
+            Raise(w.List, "OnScroll", new ScrollEventArgs(ScrollEventType.ThumbPosition, 0));
+            Assert.True(loader.IsLoadingOlderMessages);
+
+            await w.OpenChatAsync("Carlos Mendes");
+            await Until(() => !loader.IsLoadingOlderMessages);
+
+            Assert.All(w.Bubbles, b => Assert.Equal(w.ChatId, b.ChatId));
+        });
+    }
+
+    [Fact]
+    public Task ChatPickedAfterSwitchingAccountsOpensWhileTheEarlierAccountsChatStillLoads()
+    {
+        return WithWindowAsync(true, async w =>
+        {
+            var chats = Get<ListBox>(w.Form, "lstChats");
+            var loader = Get<ChatMessageLoader>(w.Form, "_chatMessageLoader");
+            // Checked at every turn of the message loop, so Alice's chat is still loading meanwhile.
+            async Task SoonAsync(Func<bool> condition)
+            {
+                for (DateTime deadline = DateTime.Now.AddSeconds(10); !condition() && DateTime.Now < deadline;)
+                {
+                    await Task.Yield();
+                }
+            }
+            await Until(() => chats.Items.OfType<ChatInfo>().Any(c => c.Title == "Bob Miller"));
+            chats.SelectedItem = chats.Items.OfType<ChatInfo>().Single(c => c.Title == "Bob Miller");
+            await SoonAsync(() => loader.IsLoadingChatMessages);
+
+            // As a click on Bob's row, without waiting for Alice's chat.
+            var accounts = Get<ListBox>(w.Form, "lstAccounts");
+            accounts.SelectedItem = accounts.Items.Cast<object>().Single(row => row.ToString()!.Contains(StandIn.BobId.ToString()));
+            await SoonAsync(() => chats.Items.OfType<ChatInfo>().Any(c => c.Title == "Alice Chen"));
+
+            await w.OpenChatAsync("Alice Chen");
+            Assert.All(w.Bubbles, b => Assert.Equal(StandIn.AliceId, b.ChatId));
         });
     }
 
@@ -147,17 +199,21 @@ public class MessagesTests
 
             w.Press(Keys.Enter);
             Assert.Equal("@bob_miller ", w.Input.Text);
-            // Text typed in front of the mention moves it along.
+            // Text typed in front of the mention moves it along, and so does a mention picked there.
             w.Input.Text = "hi " + w.Input.Text;
+            w.Input.SelectionStart = 0;
+            w.Input.SelectedText = "@ca";
+            await Until(() => Get<Panel>(picker, "_popup").Visible);
+            w.Press(Keys.Enter);
             await w.SendAsync("bring water");
 
             // Enter went to the picker only: the mention is the one message sent.
             Messages sent = await w.Alice.ExecuteAsync(new GetChatHistory { ChatId = w.ChatId, Limit = 2 });
             Assert.Equal(newestBefore, sent.Messages_[1].Id);
             var text = (MessageContent.MessageText)sent.Messages_[0].Content;
-            Assert.Equal("hi @bob_miller bring water", text.Text.Text);
-            TextEntity mention = Assert.Single(text.Text.Entities);
-            Assert.Equal((3, 11, StandIn.BobId), (mention.Offset, mention.Length, ((TextEntityType.TextEntityTypeMentionName)mention.Type).UserId));
+            Assert.Equal("@carlos_mendes hi @bob_miller bring water", text.Text.Text);
+            Assert.Equal([(0, 14, 5000000003), (18, 11, StandIn.BobId)],
+                text.Text.Entities.Select(m => (m.Offset, m.Length, ((TextEntityType.TextEntityTypeMentionName)m.Type).UserId)).OrderBy(m => m.Offset));
         });
     }
 
@@ -298,6 +354,33 @@ public class MessagesTests
         Assert.Equal(
             "Bob Miller Private, Carlos Mendes Private, Global Traders 国际贸易交流 Group, Tech Daily Channel, 周末徒步群 Group",
             string.Join(", ", chats.Select(c => c.Title + " " + c.Category).OrderBy(c => c, StringComparer.Ordinal)));
+    }
+
+    [Fact]
+    public async Task ChatServiceLoadingAnotherChatHoldsOnlyThatChatAndPagesItsHistoryAnew()
+    {
+        using var manager = StandIn.NewManager();
+        TelegramAccountSession session = await StandIn.SignInAsync(manager);
+        var service = new TelegramChatService(session);
+        const long CarlosId = 5000000003;
+
+        // Two chats opened at once: only the later one's messages are held.
+        Task<IReadOnlyList<MessageInfo>> first = service.LoadChatAsync(StandIn.BobId);
+        await service.LoadChatAsync(CarlosId);
+        await first;
+        Assert.All(service.CurrentMessages, m => Assert.Equal(CarlosId, m.ChatId));
+
+        // Carlos's history ends within the first page; Bob's older one is still there to page.
+        Assert.Empty(await service.LoadMoreHistoryAsync());
+        Assert.False(service.HasMoreHistory);
+        await service.LoadChatAsync(StandIn.BobId);
+        Assert.True(service.HasMoreHistory);
+
+        // An older page still on its way when another chat opens is not put into that chat.
+        Task<IReadOnlyList<MessageInfo>> older = service.LoadMoreHistoryAsync();
+        await service.LoadChatAsync(CarlosId);
+        await older;
+        Assert.All(service.CurrentMessages, m => Assert.Equal(CarlosId, m.ChatId));
     }
 
     [Fact]

@@ -78,14 +78,26 @@ public class TranslationTests
         return WithWindowAsync(false, async w =>
         {
             await w.OpenChatAsync("Bob Miller");
+            string[] found = [];
 
             OpenLanguageDialog(w, dialog =>
             {
                 dialog.Controls.OfType<CheckBox>().First().Checked = true;
-                dialog.Controls.OfType<ComboBox>().First().Text = "英语";
+                ComboBox combo = dialog.Controls.OfType<ComboBox>().First();
+                // Typed a key at a time, a name of two words is searched with its space.
+                combo.Text = "";
+                foreach (char key in "Bahasa I")
+                {
+                    combo.Text += key;
+                    combo.SelectionStart = combo.Text.Length;
+                    Raise(combo, "OnTextUpdate", EventArgs.Empty);
+                }
+                found = combo.Items.Cast<LanguageInfo>().Select(l => l.Code).ToArray();
+                combo.Text = "英语";
                 Button(dialog, "确定").PerformClick();
             });
 
+            Assert.Equal(["id"], found);
             Assert.Equal("接收：🇬🇧 英语  |  发送：关闭", LanguageLabel(w).Text);
             ChatLanguageInfo saved = new TranslationSettingsService().GetChatSettings(w.Alice, StandIn.BobId);
             Assert.Equal((true, "en", false), (saved.ReceiveTranslationEnabled, saved.ReceiveTargetLanguage, saved.SendTranslationEnabled));
@@ -284,6 +296,8 @@ public class TranslationTests
     [InlineData(false)]
     public async Task SentSnapshotEndsUpUnderTheFinalIdWhicheverComesFirst(bool savedFirst)
     {
+        // The stand-in's fresh state is set up before this first client, whichever test runs first.
+        StandIn.NewManager().Dispose();
         string folder = Path.Combine(Path.GetTempPath(), "translation-" + Guid.NewGuid().ToString("N"));
         using var session = new TelegramAccountSession("t", Path.Combine(folder, "database"), Path.Combine(folder, "files"), persistent: true);
         var database = new TranslationDatabase(session);
