@@ -157,7 +157,6 @@ public class AccountsTests
     [Fact]
     public async Task UpdatesReachTheHandlersInTheOrderTdLibSentThem()
     {
-        StandIn.NewManager().Dispose();
         using var client = new TdClientWrapper();
         var seen = new List<string>();
         client.UpdateReceived += update =>

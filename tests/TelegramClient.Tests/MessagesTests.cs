@@ -212,7 +212,7 @@ public class MessagesTests
             Assert.Equal(newestBefore, sent.Messages_[1].Id);
             var text = (MessageContent.MessageText)sent.Messages_[0].Content;
             Assert.Equal("@carlos_mendes hi @bob_miller bring water", text.Text.Text);
-            Assert.Equal([(0, 14, 5000000003), (18, 11, StandIn.BobId)],
+            Assert.Equal([(0, 14, StandIn.CarlosId), (18, 11, StandIn.BobId)],
                 text.Text.Entities.Select(m => (m.Offset, m.Length, ((TextEntityType.TextEntityTypeMentionName)m.Type).UserId)).OrderBy(m => m.Offset));
         });
     }
@@ -362,13 +362,12 @@ public class MessagesTests
         using var manager = StandIn.NewManager();
         TelegramAccountSession session = await StandIn.SignInAsync(manager);
         var service = new TelegramChatService(session);
-        const long CarlosId = 5000000003;
 
         // Two chats opened at once: only the later one's messages are held.
         Task<IReadOnlyList<MessageInfo>> first = service.LoadChatAsync(StandIn.BobId);
-        await service.LoadChatAsync(CarlosId);
+        await service.LoadChatAsync(StandIn.CarlosId);
         await first;
-        Assert.All(service.CurrentMessages, m => Assert.Equal(CarlosId, m.ChatId));
+        Assert.All(service.CurrentMessages, m => Assert.Equal(StandIn.CarlosId, m.ChatId));
 
         // Carlos's history ends within the first page; Bob's older one is still there to page.
         Assert.Empty(await service.LoadMoreHistoryAsync());
@@ -378,9 +377,9 @@ public class MessagesTests
 
         // An older page still on its way when another chat opens is not put into that chat.
         Task<IReadOnlyList<MessageInfo>> older = service.LoadMoreHistoryAsync();
-        await service.LoadChatAsync(CarlosId);
+        await service.LoadChatAsync(StandIn.CarlosId);
         await older;
-        Assert.All(service.CurrentMessages, m => Assert.Equal(CarlosId, m.ChatId));
+        Assert.All(service.CurrentMessages, m => Assert.Equal(StandIn.CarlosId, m.ChatId));
     }
 
     [Fact]

@@ -1,3 +1,4 @@
+using System.Runtime.CompilerServices;
 using TelegramClient.Telegram;
 using static TdLib.TdApi;
 
@@ -11,9 +12,13 @@ internal static class StandIn
 {
     public const long AliceId = 5000000001;
     public const long BobId = 5000000002;
+    public const long CarlosId = 5000000003;
     public const string BobPassword = "secret123";
 
-    static StandIn()
+    // Runs when the test assembly loads, so the stand-in's state and QR delay are set before the
+    // first client, whichever test makes it.
+    [ModuleInitializer]
+    internal static void SetUp()
     {
         Environment.SetEnvironmentVariable(
             "TDLIB_STANDIN_STATE",

@@ -17,7 +17,6 @@ namespace TelegramClient.Tests;
 public class TranslationTests
 {
     private const string EndpointSetting = "TELEGRAMCLIENT_TRANSLATION_ENDPOINT";
-    private const long CarlosId = 5000000003;
 
     private static readonly string Endpoint = StartServer();
     private static readonly string StoppedEndpoint = "http://127.0.0.1:" + FreePort();
@@ -183,14 +182,14 @@ public class TranslationTests
         return WithWindowAsync(true, async w =>
         {
             Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.BobId, ReceiveTranslationEnabled = true, SendTranslationEnabled = true });
-            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.CarlosId, ReceiveTranslationEnabled = true });
             Settings(w).SaveChatSettings(w.Bob!, new ChatLanguageInfo { ChatId = StandIn.AliceId, ReceiveTranslationEnabled = true });
             await w.OpenChatAsync("Bob Miller");
 
             OpenLanguageDialog(w, dialog => Button(dialog, "全部关闭").PerformClick());
 
             Assert.Equal("接收：关闭  |  发送：关闭", LanguageLabel(w).Text);
-            Assert.All(new[] { StandIn.BobId, CarlosId }.Select(id => Settings(w).GetChatSettings(w.Alice, id)),
+            Assert.All(new[] { StandIn.BobId, StandIn.CarlosId }.Select(id => Settings(w).GetChatSettings(w.Alice, id)),
                 s => Assert.False(s.ReceiveTranslationEnabled || s.SendTranslationEnabled));
             Assert.True(Settings(w).GetChatSettings(w.Bob!, StandIn.AliceId).ReceiveTranslationEnabled);
         });
@@ -255,10 +254,10 @@ public class TranslationTests
             await w.OpenChatAsync("Carlos Mendes");
             MessageBubbleControl bubble = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
             MessageInfo message = Message(bubble);
-            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = true });
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.CarlosId, ReceiveTranslationEnabled = true });
             await new TranslationDatabase(w.Alice).SaveTranslationAsync(new TranslationRecord
             {
-                ChatId = CarlosId,
+                ChatId = StandIn.CarlosId,
                 MessageId = message.MessageId,
                 SourceText = sameText ? message.Text : "older text",
                 TranslatedText = "stored",
@@ -281,8 +280,8 @@ public class TranslationTests
         {
             await w.OpenChatAsync("Carlos Mendes");
             MessageBubbleControl bubble = w.Bubbles.Last(b => !Message(b).IsOutgoing && Message(b).IsText);
-            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = CarlosId, ReceiveTranslationEnabled = receiveOn });
-            var message = new MessageInfo { ChatId = CarlosId, MessageId = bubble.MessageId, Text = Message(bubble).Text, IsOutgoing = outgoing, IsText = isText };
+            Settings(w).SaveChatSettings(w.Alice, new ChatLanguageInfo { ChatId = StandIn.CarlosId, ReceiveTranslationEnabled = receiveOn });
+            var message = new MessageInfo { ChatId = StandIn.CarlosId, MessageId = bubble.MessageId, Text = Message(bubble).Text, IsOutgoing = outgoing, IsText = isText };
 
             Get<MessageTranslationHandler>(w.Form, "_messageTranslationHandler").TranslateReceivedMessage(message);
 
@@ -296,8 +295,6 @@ public class TranslationTests
     [InlineData(false)]
     public async Task SentSnapshotEndsUpUnderTheFinalIdWhicheverComesFirst(bool savedFirst)
     {
-        // The stand-in's fresh state is set up before this first client, whichever test runs first.
-        StandIn.NewManager().Dispose();
         string folder = Path.Combine(Path.GetTempPath(), "translation-" + Guid.NewGuid().ToString("N"));
         using var session = new TelegramAccountSession("t", Path.Combine(folder, "database"), Path.Combine(folder, "files"), persistent: true);
         var database = new TranslationDatabase(session);
