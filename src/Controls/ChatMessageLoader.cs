@@ -18,14 +18,14 @@ namespace TelegramClient.Controls
         private readonly MessageTranslationHandler _messageTranslationHandler;
         private readonly OutgoingMessageTranslationRestoreHandler _outgoingTranslationRestoreHandler;
 
-        private bool _loadingChatMessages;
+        // The session of the chat load running, or null when none runs.
         private TelegramAccountSession? _loadingChatSession;
         private bool _loadingOlderMessages;
 
         // A load left running by an account that is no longer current does not count: it stops at
         // its own session check, and a chat picked in the new account loads meanwhile.
         public bool IsLoadingChatMessages =>
-            _loadingChatMessages && ReferenceEquals(_loadingChatSession, _accountManager.CurrentSession);
+            _loadingChatSession != null && ReferenceEquals(_loadingChatSession, _accountManager.CurrentSession);
         public bool IsLoadingOlderMessages => _loadingOlderMessages;
 
         public ChatMessageLoader(
@@ -60,7 +60,6 @@ namespace TelegramClient.Controls
             if (IsLoadingChatMessages)
                 return;
 
-            _loadingChatMessages = true;
             var session = _loadingChatSession = _accountManager.CurrentSession;
 
             try
@@ -146,7 +145,7 @@ namespace TelegramClient.Controls
             finally
             {
                 if (ReferenceEquals(_loadingChatSession, session))
-                    _loadingChatMessages = false;
+                    _loadingChatSession = null;
             }
         }
 
